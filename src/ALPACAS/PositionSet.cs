@@ -54,6 +54,15 @@ namespace GURU.Core.ALPACAS
       this.BG_B = BG_B;
       this.BG_A = BG_A;
     }
+
+    // The server's style record: three RGB triples. The first is the foreground, the second the
+    // background, both opaque; the third has no field here.
+    public ALPACASGroupStyle(long gid, ALPACASShapeType shape, float size,
+      byte lc_r, byte lc_g, byte lc_b, byte mc_r, byte mc_g, byte mc_b,
+      byte tc_r, byte tc_g, byte tc_b)
+      : this(gid, shape, size, lc_r, lc_g, lc_b, 255, mc_r, mc_g, mc_b, 255)
+    {
+    }
   }
 
   public class ALPACASPositionSet

@@ -298,7 +298,7 @@ namespace GURU.Core.ALPACAS
                         TrackingGroupNames.Add(grp[0]);
                         TrackingGroupIDs.Add(grp_id);
 
-                        Tracker.CreateTracker(grp_id);
+                        Tracker.CreateTracker(grp_id, null);
                     }
                 }
                 
@@ -497,14 +497,14 @@ namespace GURU.Core.ALPACAS
                     {
                         // Each position record is 48 bytes, so 100 positions take 4800 bytes.
                         pos_set.Positions[i] = new ALPACASPosition(
-                            id: trak_buffer.ReadInt64(),
-                            label_ind: trak_buffer.ReadInt64(),
-                            style_ind: trak_buffer.ReadInt32(),
-                            lat: trak_buffer.ReadDouble(),
-                            lon: trak_buffer.ReadDouble(),
-                            alt: trak_buffer.ReadSingle(),
-                            tNew: trak_buffer.ReadUInt32(),
-                            tExp: trak_buffer.ReadUInt32());
+                            SequenceNumber: trak_buffer.ReadInt64(),
+                            Label: trak_buffer.ReadInt64(),
+                            Style: trak_buffer.ReadInt32(),
+                            Latitude: trak_buffer.ReadDouble(),
+                            Longitude: trak_buffer.ReadDouble(),
+                            Altitude: trak_buffer.ReadSingle(),
+                            Time: trak_buffer.ReadUInt32(),
+                            Duration: trak_buffer.ReadUInt32());
 
                         // Labels must precede positions. A position whose label index is missing
                         // throws, and the whole batch is dropped in the catch below.

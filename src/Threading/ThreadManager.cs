@@ -82,7 +82,8 @@ namespace GURU.Core.Threading
 
         /*! \brief	Base level function to launch a thread and store mutexed accounting info
          * 
-         *  The thread is started as a background STA thread with the given priority, then recorded together
+         *  The thread is started as a background thread with the given priority, STA where the platform
+         *  supports it, then recorded together
          *  with a new identifier, its description and its exit trigger.
          *
          *  All user threads should check the exit trigger they were launched with because the ThreadManager
@@ -98,7 +99,8 @@ namespace GURU.Core.Threading
             // trigger does not hold up shutdown.
             ThreadOut.IsBackground = true;
 
-            ThreadOut.SetApartmentState(System.Threading.ApartmentState.STA);
+            // STA where the platform has it; elsewhere the thread starts in its default apartment.
+            ThreadOut.TrySetApartmentState(System.Threading.ApartmentState.STA);
             ThreadOut.Start();
             lock (ThreadMutex)
                 {
@@ -123,7 +125,7 @@ namespace GURU.Core.Threading
             Thread ThreadOut = new Thread(EntryPoint);
             ThreadOut.Priority = Priority;
             ThreadOut.IsBackground = true;
-            ThreadOut.SetApartmentState(System.Threading.ApartmentState.STA);
+            ThreadOut.TrySetApartmentState(System.Threading.ApartmentState.STA);
 
             ThreadOut.Start(Param);
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
-using static GURU.Core.Data.IQ.IWRF;
+using GURU.Core.Data.IQ.IWRF;
 
 namespace GURU.Core.Data.IQ
 {

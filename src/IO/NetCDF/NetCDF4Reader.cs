@@ -348,7 +348,7 @@ namespace GURU.Core.IO.NetCDF
             try
             {
                 return ds is NativeDataset natDs
-                    ? natDs.Read<T>(AccessFor(ds), null, null)
+                    ? natDs.Read<T>(AccessFor(ds), fileSelection: null, memorySelection: null)
                     : ds.Read<T>();
             }
             finally
