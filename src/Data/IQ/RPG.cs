@@ -580,9 +580,9 @@ namespace GURU.Core.Data.IQ
 
                   PacketEnd = ReadPosition + PacketLength;
 
-                  // The whole packet must already be in the buffer. If it is not, stop parsing and
-                  // wait for more bytes, with ReadPosition kept at the leader.
-                  if (PacketEnd <= MS.Length && PacketEnd <= WritePosition && !RPG_tcp_rx_stop)
+                  // The whole packet must already be in the buffer. If it is not, or no known id was
+                  // found, stop parsing and wait for more bytes, with ReadPosition kept at the leader.
+                  if (ValidPacket && PacketEnd <= MS.Length && PacketEnd <= WritePosition && !RPG_tcp_rx_stop)
                   {
                     if (ValidPacket)
                     {
@@ -729,8 +729,8 @@ namespace GURU.Core.Data.IQ
             switch (PacketType)
             {
               case PacketType.PlatformGeoreference:
-                RPG.RPG_last_latitude = BitConverter.ToDouble(PacketBuffer, 136);
-                RPG.RPG_last_longitude = BitConverter.ToDouble(PacketBuffer, 144);
+                RPG.RPG_last_latitude = BitConverter.ToDouble(PacketBuffer, 144);
+                RPG.RPG_last_longitude = BitConverter.ToDouble(PacketBuffer, 136);
                 // Altitude is multiplied by 1000. A stored 1.2 becomes 1200.
                 RPG.RPG_last_alt_msl = BitConverter.ToSingle(PacketBuffer, 64) * 1000;
                 RPG.RPG_last_alt_agl = BitConverter.ToSingle(PacketBuffer, 68) * 1000;
