@@ -457,7 +457,7 @@ namespace GURU.Core.IO.Compression
         /// </summary>
         public static CompressionType GetCompression(MemoryStream m)
         {
-            BinaryReader br = new BinaryReader(m);
+            BinaryReader br = new BinaryReader(m, System.Text.Encoding.UTF8, true);
             try
             {
                 br.BaseStream.Position = 0;
