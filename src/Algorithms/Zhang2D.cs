@@ -237,8 +237,8 @@ namespace GURU.Core.Algorithms
 
 		/// <summary>
 		/// Later pass over gates not yet HighConfidence, in three stages. First an azimuthal check
-		/// against previous rays, then a radial spread from the best-scored gates, then a radial
-		/// check on each remaining gate.
+		/// against previous rays (following rays if none qualify), then a radial spread from the
+		/// best-scored gates, then a radial check on each remaining gate.
 		/// </summary>
 		public static void ProcessRayMultipass(Int32 r, Single[] VEL, Single[] VDA, Single[][] PrvVEL, Single[][] PrvVDA, Single[][] NxtVEL, Single[][] NxtVDA, Single Nyquist, Single GateSize, Int32 M_Azimuthal = 0, Int32 M_Radial = 0)
 		{
@@ -281,7 +281,7 @@ namespace GURU.Core.Algorithms
 					if (Single.IsNegativeInfinity(AzimuthalReference))
 					{
 						int FoundM2;
-						GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
+						AzimuthalReference = GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
 					}
 
 					AzimuthalBelief[g] = AzimuthalReference;
@@ -815,15 +815,15 @@ namespace GURU.Core.Algorithms
 				switch (VDA[i])
 				{
 					case (int)Zhang2D.ProcessingFlag.HighConfidence:
-						S = S - 5;
+						S = S + 5;
 						break;
 
 					case (int)Zhang2D.ProcessingFlag.FPAzimuthal:
-						S = S - 3;
+						S = S + 3;
 						break;
 
 					case (int)Zhang2D.ProcessingFlag.LCAzimuthal:
-						S = S - 1;
+						S = S + 1;
 						break;
 
 					default:
@@ -835,15 +835,15 @@ namespace GURU.Core.Algorithms
 					switch (VDA[i + DEPTH])
 					{
 						case (int)Zhang2D.ProcessingFlag.HighConfidence:
-							S = S + 5;
+							S = S - 5;
 							break;
 
 						case (int)Zhang2D.ProcessingFlag.FPAzimuthal:
-							S = S + 3;
+							S = S - 3;
 							break;
 
 						case (int)Zhang2D.ProcessingFlag.LCAzimuthal:
-							S = S + 1;
+							S = S - 1;
 							break;
 
 						default:
