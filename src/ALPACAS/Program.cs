@@ -34,6 +34,9 @@ namespace GURU.Core.ALPACAS
         public static bool RememberMe = false;
         private static string ConfigPath = "";
 
+        public static string PortalBase = "https://tracker-portal.example/";
+        public static string APIAddress = "https://tracker-api.example/api.php";
+
         public static int ChatPollInterval = 10000; // millisec
         public static int TrackingPollInterval = 10000; // millisec
         public static int TelemetryInterval = 10000; // millisec
@@ -180,7 +183,7 @@ namespace GURU.Core.ALPACAS
             {
                 // Sign-in goes to the portal host, while all other calls go to the API host in
                 // CallAPI.
-                rx_task = http_client.PostAsync("https://tracker-portal.example/api.php", content);
+                rx_task = http_client.PostAsync(PortalBase + "api.php", content);
                 while (!rx_task.IsCompleted) { Thread.Sleep(1); }
             }
             catch
@@ -287,7 +290,7 @@ namespace GURU.Core.ALPACAS
                 // Get visible tracking groups.
                 result = Encoding.ASCII.GetString(CallAPI("grps"));
 
-                if (result != null)
+                if (result != null && result.Length > 0)
                 {
                     foreach (string r in result.Split("|".ToCharArray()))
                     {
@@ -1047,9 +1050,12 @@ namespace GURU.Core.ALPACAS
                                     if (response != null) { ProcessTrackingData(response); }
                                     break;
 
+                                case "txgn":
+                                    break;
+
                                 case "anrx":
                                     // parse response and fetch file
-                                    string url = "https://tracker-portal.example/" + Encoding.ASCII.GetString(response);
+                                    string url = PortalBase + Encoding.ASCII.GetString(response);
                                     WebClient webClient = new WebClient();
                                     byte[] zipped_data = webClient.DownloadData(url);
 
@@ -1118,7 +1124,7 @@ namespace GURU.Core.ALPACAS
             Task<HttpResponseMessage> rx_task;
             try
             {
-                rx_task = http_client.PostAsync("https://tracker-api.example/api.php", content);
+                rx_task = http_client.PostAsync(APIAddress, content);
                 // Busy-waiting with 1 ms sleeps keeps the call synchronous on the calling thread.
                 // A 30 s timeout faults the task, and the exception surfaces when Result is read
                 // in the next try, which returns null.

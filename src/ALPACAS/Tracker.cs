@@ -44,7 +44,7 @@ namespace GURU.Core.ALPACAS
       if (NewPositions.Positions.Length == 0) return;
 
       // Check for repeated data.
-      while (NewPositions.Positions.Length > 0 && NewPositions.Positions[0].SequenceNumber < LastSequenceNumber) NewPositions.Positions = NewPositions.Positions.Skip(1).ToArray();
+      while (NewPositions.Positions.Length > 0 && NewPositions.Positions[0].SequenceNumber <= LastSequenceNumber) NewPositions.Positions = NewPositions.Positions.Skip(1).ToArray();
 
       // Process new data.
       foreach (var p in NewPositions.Positions) Positions.Add(p);
