@@ -77,6 +77,8 @@ namespace GURU.Core.Tests
             Assert.Equal(text, All(Inflator.Decompress(Temp(text))));
             // a truncated last record ends decoding; the records before it stay
             Assert.Equal(Header.Concat(Lines(0, 600)), All(Inflator.Decompress(Temp(Segmented.Take(Segmented.Length - 200).ToArray()))));
+            // a negative length is read as its magnitude on the first record too
+            Assert.Equal(Header.Concat(Lines(600, 1000)), All(Inflator.Decompress(Temp(Header.Concat(LastRecord).ToArray()))));
         }
 
         [Fact]
@@ -91,11 +93,23 @@ namespace GURU.Core.Tests
             Assert.False(Inflator.DecompressBZIPChunk(ref input, ref output));
             Assert.Equal(5, output.Position);
             Assert.Equal(SegmentedOut, output.ToArray());
-            // an incomplete record is left undecoded and asks for more input
-            input = new MemoryStream(Segmented.Take(Header.Length + 100).ToArray());
-            output = new MemoryStream();
-            Assert.False(Inflator.DecompressBZIPChunk(ref input, ref output));
-            Assert.Equal(Header, output.ToArray());
+            // an incomplete record is left undecoded and asks for more input; once the rest is
+            // appended, decoding resumes with that record (after a copied or a skipped header)
+            foreach (int split in new[] { Header.Length + 100, 2 * Header.Length + FirstRecord.Length + 100 })
+            {
+                input = new MemoryStream();
+                input.Write(Segmented, 0, split);
+                input.Position = 0;
+                output = new MemoryStream();
+                while (Inflator.DecompressBZIPChunk(ref input, ref output)) { }
+                Assert.Equal(split > 200 ? Header.Concat(Lines(0, 300)) : Header, output.ToArray());
+                long at = input.Position;
+                input.Seek(0, SeekOrigin.End);
+                input.Write(Segmented, split, Segmented.Length - split);
+                input.Position = at;
+                while (Inflator.DecompressBZIPChunk(ref input, ref output)) { }
+                Assert.Equal(SegmentedOut, output.ToArray());
+            }
         }
 
         [Fact]

@@ -57,6 +57,11 @@ namespace GURU.Core.Tests
                 Assert.Equal(200, NMEA.GetHeading(mid, DateTime.UtcNow.AddSeconds(1)));
                 Assert.Equal(double.NegativeInfinity, NMEA.GetHeading(mid.AddHours(-1), mid.AddMinutes(-59)));
                 Assert.Equal(double.NegativeInfinity, NMEA.GetHeading(DateTime.UtcNow.AddSeconds(1), DateTime.UtcNow.AddHours(1)));
+
+                // the checksum is not part of the last field, so East variation stays East
+                Send(gateway, "$HCHDG,45.0,2.0,E,3.0,E*72\r\n");
+                Assert.True(Wait(() => NMEA.LastHeading != 200));
+                Assert.Equal(50, NMEA.LastHeading, 9);
             }
             finally { NMEA.End(); }
         }

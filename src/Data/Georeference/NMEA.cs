@@ -98,7 +98,9 @@ namespace GURU.Core.Data.Georeference
 
                     foreach (string Sentence in Str.Replace("\r", "").Split("\n".ToCharArray()))
                     {
-                        string[] Parts = Sentence.Split(",".ToCharArray());
+                        // The checksum after '*' splits off as a field of its own, so it is not
+                        // read as part of the last field.
+                        string[] Parts = Sentence.Split(",*".ToCharArray());
 
                         if (Parts[0].EndsWith("HDG"))  // Magnetic Heading, Deviation, Variation
                         {

@@ -76,6 +76,13 @@ namespace GURU.Core.IO.Compression
             {
                 try
                 {
+                    // A negative count stands for its magnitude, so -5000 reads as 5000. All three
+                    // BZip2 paths treat the sign this way.
+                    if (recordSize < 0)
+                    {
+                        recordSize = recordSize * -1;
+                    }
+
                     BZip2.Decompress(new MemoryStream(br.ReadBytes(recordSize)), memStreamOut, false);
 
                     if (memStreamIn.Position < memStreamIn.Length)
@@ -93,13 +100,6 @@ namespace GURU.Core.IO.Compression
                         }
 
                         recordSize = br.ReadInt32();
-                    }
-
-                    // A negative count stands for its magnitude, so -5000 reads as 5000. All three
-                    // BZip2 paths treat the sign this way.
-                    if (recordSize < 0)
-                    {
-                        recordSize = recordSize * -1;
                     }
                 }
                 catch
@@ -149,7 +149,7 @@ namespace GURU.Core.IO.Compression
             { recordSize = recordSize * -1; }
 
             // Only a record whose bytes are all present is decoded; otherwise false is returned so
-            // the caller can wait for more input.
+            // the caller can wait for more input, with inStream back at the record's length.
             if (inStream.Position + recordSize <= inStream.Length)
             {
                 try
@@ -167,6 +167,7 @@ namespace GURU.Core.IO.Compression
             }
             else
             {
+                inStream.Position = inStream.Position - 4;
                 outStream.Position = returnPosition;
                 return false;
             }
