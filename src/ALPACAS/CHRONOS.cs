@@ -24,10 +24,10 @@ namespace GURU.Core.ALPACAS
         public string Content;
 
         /// <summary>
-        /// For Contact chats the tab is keyed by the other party relative to Client.UserID. Other
+        /// For User chats the tab is keyed by the other party relative to Client.UserID. Other
         /// target types are keyed by the recipient.
         /// </summary>
-        public Tuple<byte,long> GetTabID()  { return new Tuple<byte, long>(RecipientType, RecipientType == (byte)ChatTarget.Contact ? (SenderID == Client.UserID ? RecipientID : SenderID) : RecipientID); }
+        public Tuple<byte,long> GetTabID()  { return new Tuple<byte, long>(RecipientType, RecipientType == (byte)ChatTarget.User ? (SenderID == Client.UserID ? RecipientID : SenderID) : RecipientID); }
 
         public bool ACKRequired;
         public List<ACKRequest> ACKRequests;

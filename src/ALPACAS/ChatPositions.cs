@@ -155,9 +155,9 @@ namespace GURU.Core.ALPACAS
 
 		public Int64 LastSequenceNumber;
 		/// <summary>
-		/// Static, so every Tracker shares this one set.
+		/// This tracker's own last set, pushed out again by UpdateGeometry.
 		/// </summary>
-		static ALPACASPositionSet LastPositions = null;
+		ALPACASPositionSet LastPositions = null;
 		protected Tracker(Int64 GroupID, PositionsUpdatedCallback Rx)
 		{
 			this.GroupID = GroupID;
@@ -171,9 +171,9 @@ namespace GURU.Core.ALPACAS
 			if (NewPositions == null) return;
 			if (NewPositions.Positions.Length == 0) return;
 
-			// Only leading positions older than the last seen sequence number are dropped. An
-			// equal number is kept, and older ones after the first newer one stay.
-			while (NewPositions.Positions.Length != 0 && NewPositions.Positions[0].SequenceNumber < LastSequenceNumber)
+			// Only leading positions up to the last seen sequence number are dropped. An equal
+			// number repeats the last position, and older ones after the first newer one stay.
+			while (NewPositions.Positions.Length != 0 && NewPositions.Positions[0].SequenceNumber <= LastSequenceNumber)
 			{
 				NewPositions.Positions = NewPositions.Positions.Skip(1).ToArray();
 			}
@@ -207,7 +207,7 @@ namespace GURU.Core.ALPACAS
 				else
 				{
 					LastPositions.Positions = Positions.ToArray();
-					LastPositions.TEnd = LastPositions.Positions.Last().Time + 3600; //add a full hour
+					LastPositions.TEnd = LastPositions.Positions.Max(x => x.Time) + 3600; //add a full hour past the latest time
 				}
 			}
 		}

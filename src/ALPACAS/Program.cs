@@ -73,6 +73,10 @@ namespace GURU.Core.ALPACAS
         /// </summary>
         public static DateTime LastTrackingCheck = new DateTime(0);
         private static long TrackingPosSeqn = 0;
+        /// <summary>
+        /// Counts privilege loads. Each load starts its own workers, and those of an earlier load end.
+        /// </summary>
+        private static int PrivilegeLoads = 0;
 
         public static Dictionary<long, string> DeploymentNamesByID = new Dictionary<long, string>();
 
@@ -109,6 +113,7 @@ namespace GURU.Core.ALPACAS
                 try
                 {
                     GetUserPrivileges();
+                    if (!Authenticated) { Token = ""; }
                 }
                 catch
                 {
@@ -125,7 +130,7 @@ namespace GURU.Core.ALPACAS
             {
                 // Format 1 is an Int32 version, then length-prefixed Username and Token, then a
                 // bool. Any other version leaves the defaults, and a missing file is ignored.
-                var cfg_stream = new BinaryReader(new FileStream(ConfigPath, FileMode.Open));
+                using var cfg_stream = new BinaryReader(new FileStream(ConfigPath, FileMode.Open));
 
                 int format = cfg_stream.ReadInt32();
 
@@ -205,10 +210,10 @@ namespace GURU.Core.ALPACAS
             }
 
             // The reply is "state:data". Only the part between the first and second ':' is used as
-            // data.
+            // data; a reply without ':' is returned whole as the error text.
             var rsp = body_task.Result.Split(":".ToCharArray());
             var state = rsp[0];
-            var data = rsp[1];
+            var data = rsp.Length > 1 ? rsp[1] : rsp[0];
 
             if (state == "err")
             {
@@ -265,9 +270,11 @@ namespace GURU.Core.ALPACAS
             CanChat = false;
             CanAnnotate = false;
             CanTrack = false;
+            PrivilegeLoads++;
 
-            // Get enabled suites.
-            var result = Encoding.ASCII.GetString(CallAPI("priv"));
+            // Get enabled suites. CallAPI returns null for a failed or non-ok call.
+            var reply = CallAPI("priv");
+            var result = reply != null ? Encoding.ASCII.GetString(reply) : null;
 
             // Parse the result to determine what the user can do.
             if (result != null)
@@ -288,7 +295,8 @@ namespace GURU.Core.ALPACAS
             if (CanTrack)
             {
                 // Get visible tracking groups.
-                result = Encoding.ASCII.GetString(CallAPI("grps"));
+                reply = CallAPI("grps");
+                result = reply != null ? Encoding.ASCII.GetString(reply) : null;
 
                 if (result != null && result.Length > 0)
                 {
@@ -327,7 +335,8 @@ namespace GURU.Core.ALPACAS
             if (CanChat && EnableChat)
             {
                 // Get visible chat groups.
-                result = Encoding.ASCII.GetString(CallAPI("chgr"));
+                reply = CallAPI("chgr");
+                result = reply != null ? Encoding.ASCII.GetString(reply) : null;
 
                 // An empty reply means no groups. Splitting it would yield one entry without an id
                 // part.
@@ -361,8 +370,9 @@ namespace GURU.Core.ALPACAS
         public static void PollTracking()
         {
             var my_id = UserID;
+            var my_load = PrivilegeLoads;
 
-            while (Authenticated && my_id == UserID)
+            while (Authenticated && my_id == UserID && my_load == PrivilegeLoads)
             {
                 // See if we've hit our polling interval.
                 if ((DateTime.UtcNow - LastTrackingCheck).TotalMilliseconds >= TrackingPollInterval)
@@ -540,8 +550,9 @@ namespace GURU.Core.ALPACAS
         private static void PollChat()
         {
             var my_id = UserID;
+            var my_load = PrivilegeLoads;
 
-            while (Authenticated && my_id == UserID)
+            while (Authenticated && my_id == UserID && my_load == PrivilegeLoads)
             {
                 var api_params = new Dictionary<string, string>();
                 api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
@@ -662,9 +673,9 @@ namespace GURU.Core.ALPACAS
                                 // Content.
                                 var msg_len = buff.ReadUInt32();
                                 var message = "";
-                                // A length above 10000 bytes ends the message loop before that
-                                // message's content is read.
-                                if (msg_len > 10000) { break; }
+                                // A message longer than 10000 bytes is skipped, and the stream moves
+                                // past its content to the next message.
+                                if (msg_len > 10000) { buff.BaseStream.Seek(msg_len, SeekOrigin.Current); continue; }
                                 if (msg_len > 0)
                                 {
                                     var msg_byte_data = buff.ReadBytes((int)msg_len);
@@ -991,11 +1002,12 @@ namespace GURU.Core.ALPACAS
         private static void ProcessCallQueue()
         {
             var my_id = UserID;
+            var my_load = PrivilegeLoads;
 
-            // The loop runs until sign-out clears Authenticated or a different UserID is loaded.
-            // my_id is captured at start, so a thread from an earlier login exits after another
-            // user signs in.
-            while (Authenticated && my_id == UserID)
+            // The loop runs until sign-out clears Authenticated or privileges are loaded again.
+            // my_id and my_load are captured at start, so a thread from an earlier login exits after
+            // the next sign-in.
+            while (Authenticated && my_id == UserID && my_load == PrivilegeLoads)
             {
                 // See if we have an API call in the queue.
                 APICall next_call;
@@ -1056,8 +1068,8 @@ namespace GURU.Core.ALPACAS
                                 case "anrx":
                                     // parse response and fetch file
                                     string url = PortalBase + Encoding.ASCII.GetString(response);
-                                    WebClient webClient = new WebClient();
-                                    byte[] zipped_data = webClient.DownloadData(url);
+                                    byte[] zipped_data;
+                                    using (WebClient webClient = new WebClient()) { zipped_data = webClient.DownloadData(url); }
 
                                     // Byte mangle to convert the downloaded text to a .Net byte array.
                                     byte[] compressed_data =  Encoding.UTF8.GetString(zipped_data).Select(x => (byte)x).ToArray();

@@ -21,9 +21,9 @@ namespace GURU.Core.ALPACAS
     public long LastSequenceNumber;
 
     /// <summary>
-    /// Static, so this one buffer is shared by every Tracker instance.
+    /// This tracker's own last set, pushed out again by UpdateGeometry.
     /// </summary>
-    static ALPACASPositionSet LastPositions;
+    ALPACASPositionSet LastPositions;
 
     // Constructors.
     protected Tracker(long GroupID, PositionsUpdatedCallback Rx)
@@ -63,8 +63,9 @@ namespace GURU.Core.ALPACAS
         else
         {
           LastPositions.Positions = Positions.ToArray();
-          // TEnd is set one hour (3600) past the time of the last position in the sorted list.
-          LastPositions.TEnd = LastPositions.Positions.Last().Time + 3600;
+          // TEnd is set one hour (3600) past the latest position time. The list is sorted by label
+          // first, so its last entry need not be the latest.
+          LastPositions.TEnd = LastPositions.Positions.Max(x => x.Time) + 3600;
         }
       }
     }

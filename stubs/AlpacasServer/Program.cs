@@ -193,7 +193,7 @@ namespace AlpacasServer
 
         Message Post(long from, byte type, long to, string content)
         {
-            // The client stops reading a set at a message longer than 10000 bytes.
+            // The client skips a message longer than 10000 bytes.
             if (Encoding.UTF8.GetByteCount(content) > 10000) throw new InvalidDataException("message_too_long");
             var m = new Message { ID = ++seq, Sender = from, RecipientType = type, Recipient = to, Time = Now(), Content = content };
             messages.Add(m);

@@ -26,10 +26,7 @@ namespace GURU.Core.Tests
 
         public ClientFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             server = AlpacasServer.Server.Start(port, Path.Combine(AppContext.BaseDirectory, "alpacas-users.txt"));
             Url = "http://127.0.0.1:" + port + "/";
             Client.PortalBase = Url;
@@ -41,6 +38,15 @@ namespace GURU.Core.Tests
             using (var w = new BinaryWriter(File.Create(ConfigPath))) { w.Write(1); w.Write("alice"); w.Write(TokenOf("alice")); w.Write(true); }
             Client.Initialize(ConfigPath, null);
             StoredTokenAccepted = Client.Authenticated && Client.UserID == 1 && Client.Username == "alice";
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static readonly Dictionary<string, string> Passwords = new Dictionary<string, string> { { "alice", "alpaca-1" }, { "bob", "alpaca-2" }, { "carol", "alpaca-3" } };
@@ -126,6 +132,29 @@ namespace GURU.Core.Tests
             Assert.Equal("wrong password", Client.Authenticate("alice", "wrong", 0));
             Assert.Equal("bad request", Client.Authenticate("alice", "", 0));
             Assert.False(Client.Authenticated);
+
+            // A host that answers without "state:" on sign-in, and then on the privilege call.
+            string plain = "http://127.0.0.1:" + ClientFixture.FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(plain);
+            listener.Start();
+            new Thread(() => { try { while (true) { var c = listener.GetContext(); c.Response.StatusCode = 503; c.Response.OutputStream.Write(Encoding.ASCII.GetBytes("Service Unavailable")); c.Response.Close(); } } catch { } }) { IsBackground = true }.Start();
+            try
+            {
+                Client.PortalBase = plain;
+                Assert.Equal("Service Unavailable", Client.Authenticate("alice", "alpaca-1", 0));
+                Assert.False(Client.Authenticated);
+                Client.PortalBase = fx.Url;
+                Client.APIAddress = plain + "api.php";
+                Assert.Null(Client.Authenticate("alice", "alpaca-1", 0));
+                Assert.Equal((true, false, false, false), (Client.Authenticated, Client.CanChat, Client.CanAnnotate, Client.CanTrack));
+            }
+            finally
+            {
+                Client.PortalBase = fx.Url;
+                Client.APIAddress = fx.Url + "api.php";
+                listener.Close();
+            }
 
             int changes = StatusChanges();
             Assert.Null(Client.Authenticate("alice", "alpaca-1", 1));
@@ -248,6 +277,12 @@ namespace GURU.Core.Tests
             Assert.Equal(new long[] { 7, 6, 8, 5 }, tracker.Positions.Select(p => p.SequenceNumber));
             Assert.Equal(8, tracker.LastSequenceNumber);
             Assert.Equal(new long[] { 8 }, batches[1].Positions.Select(p => p.SequenceNumber));
+
+            // Another group's tracker keeps its own last set, and TEnd follows the latest time, not the last label's.
+            Tracker.CreateTracker(98, null).UpdatePositions(new ALPACASPositionSet { Positions = new[] { P(9, 3, 0, 400) } });
+            tracker.UpdateGeometry();
+            Assert.Equal(new long[] { 7, 6, 8, 5 }, batches.Last().Positions.Select(p => p.SequenceNumber));
+            Assert.Equal(300u + 3600, batches.Last().TEnd);
         }
 
         [Fact]
