@@ -68,8 +68,9 @@ namespace GURU.Core.Algorithms
 						}
 					}
 
-					// Fold 2 is reached only if fold 1 succeeded in some direction.
-					if (FoldAttempts == 2)
+					// A qualifying fold ends the search; fold 2 is tried only if fold 1 failed in
+					// both directions.
+					if (FoldAttempts < 2)
 					{
 						break; //break the fold loop
 					}
