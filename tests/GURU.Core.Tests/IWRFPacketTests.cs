@@ -192,7 +192,8 @@ namespace GURU.Core.Tests
             var s = new IQSample(3f, 4f);
             Assert.Equal(5.0, s.A);
             Assert.Equal(Math.Atan(4.0 / 3), s.P, 6);
-            Assert.Equal(Math.PI / 4, new IQSample(-1.0, -1.0).P, 12);
+            Assert.Equal(-3 * Math.PI / 4, new IQSample(-1.0, -1.0).P, 12);
+            Assert.Equal(Math.PI - Math.Atan(4.0 / 3), new IQSample(-3f, 4f).P, 6);
             Assert.Equal(Math.PI / 2, new IQSample(0f, 2f).P, 12);
 
             var a = new IQSample(1f, 2f) { PRTSecs = 0.001 };

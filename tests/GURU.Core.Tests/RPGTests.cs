@@ -91,6 +91,9 @@ namespace GURU.Core.Tests
                 Assert.Equal((byte)0, app.Bursts.Single().Item1);
                 Assert.Equal(new[] { 1f, 2f, 3f, 4f }, app.Bursts.Single().Item2);
 
+                // The radar closing its side ends the receiver without End.
+                radar.Close();
+                WaitFor(() => !RPG.GetRPGTCPStatus());
                 EndAndWait(radar);
                 Assert.False(RPG.GetRPGTCPStatus() || RPG.GetRPGRouterStatus());
             }

@@ -31,7 +31,7 @@ namespace GURU.Core.Data.Georeference
 
         public static void Begin(IPEndPoint Gateway)
         {
-            Headings.Clear();
+            lock (Headings) Headings.Clear();
             Bearings.Clear();
             // Closes any earlier client first, because the new one binds the same local port.
             End();
@@ -39,7 +39,7 @@ namespace GURU.Core.Data.Georeference
             NMEAGateway = Gateway;
             Queue<byte[]> Data = new Queue<byte[]>();
             // Both worker threads get the same state array, so they share one client and one
-            // queue.
+            // queue, which they lock while they change it.
             ThreadPool.QueueUserWorkItem(new WaitCallback(Listen), new object[] { UDPClient, Data });
         }
 
@@ -72,7 +72,7 @@ namespace GURU.Core.Data.Georeference
                     while (!ReceiveTask.IsCompleted && Client.Client.Connected)
                         Thread.Sleep(1);
                     if (ReceiveTask.IsCompleted)
-                        Data.Enqueue(ReceiveTask.Result.Buffer);
+                        lock (Data) Data.Enqueue(ReceiveTask.Result.Buffer);
                 }
                 catch { }
             }
@@ -93,8 +93,9 @@ namespace GURU.Core.Data.Georeference
                     string Str = "";
                     // All pending datagrams are joined first. CR is then stripped so that both
                     // CRLF and LF line ends split the same way.
-                    while (Data.Count > 0)
-                        Str += Encoding.ASCII.GetString(Data.Dequeue());
+                    lock (Data)
+                        while (Data.Count > 0)
+                            Str += Encoding.ASCII.GetString(Data.Dequeue());
 
                     foreach (string Sentence in Str.Replace("\r", "").Split("\n".ToCharArray()))
                     {
@@ -118,7 +119,7 @@ namespace GURU.Core.Data.Georeference
                             Deviation *= (Parts[3] == "E" ? -1 : 1);
                             Variation *= (Parts[5] == "E" ? -1 : 1);
                             LastHeading = Heading - Deviation - Variation;
-                            Headings[DateTime.UtcNow] = Heading;
+                            lock (Headings) Headings[DateTime.UtcNow] = Heading;
                         }
                         else if (Parts[0].EndsWith("RMC"))  // Recommended minimum specific GPS/Transit data 
                         {
@@ -183,7 +184,9 @@ namespace GURU.Core.Data.Georeference
         /// </summary>
         public static double GetHeading(DateTime bgn, DateTime end)
         {
-            var Hds = Headings.ToList().Where(x => x.Key > bgn && x.Key < end).ToList();
+            List<KeyValuePair<DateTime, double>> Hds;
+            // Process adds headings on its own thread, so the copy is taken under the same lock.
+            lock (Headings) Hds = Headings.ToList().Where(x => x.Key > bgn && x.Key < end).ToList();
             if (Hds.Count > 0)
                 return Hds[0].Value;
             return double.NegativeInfinity;

@@ -481,7 +481,7 @@ namespace GURU.Core.Data.IQ
 
             try
             {
-                Socket UDP_sock = new Socket(Host.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                using Socket UDP_sock = new Socket(Host.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 try
                 {  
                     UDP_sock.Connect(Host);
@@ -501,7 +501,7 @@ namespace GURU.Core.Data.IQ
                             mstrm.Position = EndOfReadData;
                             int bytesraw = UDP_sock.Receive(buffer);
                             // to minimize mem copy use larger memory buffer to stay away from the end of the list, use pingpongering 
-                            while (EndOfReadData + bytesraw < mstrm.Length && !RPG_tcp_rx_stop)
+                            while (bytesraw > 0 && EndOfReadData + bytesraw < mstrm.Length && !RPG_tcp_rx_stop)
                             {
                                 if (bytesraw > 0)
                                 {
@@ -543,8 +543,14 @@ namespace GURU.Core.Data.IQ
                                     PosInBuffer = mstrm.Position;
                                     int MsgType = (int)iris_packet_index[0];
                                     int MsgLen = (int)iris_packet_index[1];
+                                    if (!HeaderRejected && MsgLen < headerbuffer.Length)  // shorter than its own header: no packet, skip a byte and rescan
+                                    {
+                                        mstrm.Position = PosInBuffer + 1;
+                                        PosInBuffer = mstrm.Position;
+                                        continue;
+                                    }
                                     idx = PosInBuffer + MsgLen;
-                                    if (idx > mstrm.Length || idx > EndOfReadData || RPG_tcp_rx_stop)  // we hit the end of the buffer or ran out of data
+                                    if (HeaderRejected || idx > mstrm.Length || idx > EndOfReadData || RPG_tcp_rx_stop)  // no packet id found, we hit the end of the buffer or ran out of data
                                         break;
 
                                     if (!HeaderRejected)  // the last packet is in bounds TCP buffer is loaded
@@ -569,6 +575,8 @@ namespace GURU.Core.Data.IQ
                                 }
                                 bytesraw = UDP_sock.Receive(buffer);
                             }
+                            if (bytesraw == 0)  // the peer closed the connection
+                                break;
                             //  if we are here it means they buffer is full, and we need to clear up memory
                             if (bytesraw > 0)  // data previously written needs to be sent to a new tcp buffer
                             {
@@ -671,8 +679,8 @@ namespace GURU.Core.Data.IQ
 						case PacketType.PlatformGeoreference:
 							if (!InPacket(packetBytes, 0, 152))
 								break;
-							RPG_last_latitude = BitConverter.ToDouble(packetBytes, 136); // LLXX 32
-							RPG_last_longitude = BitConverter.ToDouble(packetBytes, 144);  // LLXX 32
+							RPG_last_latitude = BitConverter.ToDouble(packetBytes, 144); // LLXX 32
+							RPG_last_longitude = BitConverter.ToDouble(packetBytes, 136);  // LLXX 32
 							RPG_last_alt_msl = BitConverter.ToSingle(packetBytes, 64) * 1000.0f;  // DDVV 32
 							RPG_last_alt_agl = BitConverter.ToSingle(packetBytes, 68) * 1000.0f;  // DDVV 32
 							break;
@@ -685,13 +693,19 @@ namespace GURU.Core.Data.IQ
 							string statusxml = System.Text.Encoding.ASCII.GetString(packetBytes, 128, xmllen);
 							XmlDocument xml = new XmlDocument();
 							xml.XmlResolver = null;
-							xml.LoadXml(statusxml.Substring(0, statusxml.Length - 1));
-							float freqhz = (float)Convert.ToDouble(xml.SelectNodes("/DowStatus/TransmitterStatus/RfFreqHz")[0].InnerText, System.Globalization.CultureInfo.InvariantCulture);
-							if (HostIdx == 0)
-								RPG_last_freq_ghz_0 = freqhz;
-							else if (HostIdx == 1)
-								RPG_last_freq_ghz_1 = freqhz;
-							RPG_last_status_time = xml.SelectNodes("/DowStatus/Time")[0].InnerText;
+							try  // malformed XML or a missing node drops the packet
+							{
+								xml.LoadXml(statusxml.Substring(0, statusxml.Length - 1));
+								float freqhz = (float)Convert.ToDouble(xml.SelectNodes("/DowStatus/TransmitterStatus/RfFreqHz")[0].InnerText, System.Globalization.CultureInfo.InvariantCulture);
+								if (HostIdx == 0)
+									RPG_last_freq_ghz_0 = freqhz;
+								else if (HostIdx == 1)
+									RPG_last_freq_ghz_1 = freqhz;
+								RPG_last_status_time = xml.SelectNodes("/DowStatus/Time")[0].InnerText;
+							}
+							catch
+							{
+							}
 							break;
 						case PacketType.TSProcessing: // DDVVXVDDDDDDDD
 							if (!InPacket(packetBytes, 0, 100))
@@ -733,13 +747,15 @@ namespace GURU.Core.Data.IQ
 							bool gatesInPacket = true;
 							if (format == 2)
 							{
-								long copyBytes = (long)outgates * nrx * 2;
+								long copyBytes = (long)outgates * 2 * sizeof(short);
 								if (copyBytes > (long)outgates * 4)
 									gatesInPacket = false;
 								for (int ch = 0; ch < nrx && gatesInPacket; ch++)
 									if (istart[ch] < 0 || !InPacket(packetBytes, 256 + (long)istart[ch] * 2, copyBytes))
 										gatesInPacket = false;
 							}
+							else  // only scaled 16-bit samples are decoded; other encodings drop the packet
+								gatesInPacket = false;
 							if (!gatesInPacket)
 								break;
 
@@ -751,7 +767,7 @@ namespace GURU.Core.Data.IQ
 								if (format == 2)
 								{
 									short[] tmp = new short[outgates * 2];
-									Buffer.BlockCopy(packetBytes, 256 + istart[ch] * 2, tmp, 0, outgates * nrx * 2);
+									Buffer.BlockCopy(packetBytes, 256 + istart[ch] * 2, tmp, 0, outgates * 2 * sizeof(short));
 
 									I[ch] = new float[outgates * 2];
 									for (int d = 0; d < outgates * 2; d++)

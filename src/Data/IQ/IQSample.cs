@@ -16,7 +16,7 @@ namespace GURU.Core.Data.IQ
             Q = _Q;
 
             A = Math.Sqrt(I * I + Q * Q);
-            P = Math.Atan(Q/I);
+            P = Math.Atan2(Q, I);
 
         }
 
@@ -26,7 +26,7 @@ namespace GURU.Core.Data.IQ
             I = (float) _I;
             Q = (float) _Q;
             A = Math.Sqrt(I * I + Q * Q);
-            P = Math.Atan(Q / I);
+            P = Math.Atan2(Q, I);
 
         }
 

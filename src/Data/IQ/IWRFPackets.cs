@@ -1164,10 +1164,9 @@ namespace GURU.Core.Data.IQ
             // I * I + Q * Q is computed in float and widened only for Sqrt. Example: I=3, Q=4
             // gives A=5.
             A = Math.Sqrt(I * I + Q * Q);
-            // Math.Atan of the ratio returns radians in (-π/2, π/2), so opposite quadrants give
-            // the same angle: I=1,Q=1 and I=-1,Q=-1 both give π/4. With I=0 the float division
-            // gives ±Infinity and P is ±π/2. With I=0 and Q=0 it gives NaN, and P is NaN.
-            P = Math.Atan(Q / I);
+            // Math.Atan2 returns radians in (-π, π] by the signs of both parts: I=1,Q=1 gives π/4
+            // and I=-1,Q=-1 gives -3π/4. With I=0 P is ±π/2, and with I=0 and Q=0 it is 0.
+            P = Math.Atan2(Q, I);
         }
 
         public IQSample(double _I, double _Q)
@@ -1175,7 +1174,7 @@ namespace GURU.Core.Data.IQ
             I = (float)_I;
             Q = (float)_Q;
             A = Math.Sqrt(I * I + Q * Q);
-            P = Math.Atan(Q / I);
+            P = Math.Atan2(Q, I);
         }
 
         /// <summary>

@@ -490,7 +490,7 @@ namespace GURU.Core.Data.IQ
       try
       {
         // initiate socket object
-        Socket TCPClient = new Socket(EndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+        using Socket TCPClient = new Socket(EndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
         try
         {
@@ -522,7 +522,7 @@ namespace GURU.Core.Data.IQ
 
               // Stay in this buffer only while the received bytes still fit. Otherwise fall
               // through and swap buffers.
-              while ((WritePosition + RECVLength) < MS.Length && !RPG_tcp_rx_stop)
+              while (RECVLength > 0 && (WritePosition + RECVLength) < MS.Length && !RPG_tcp_rx_stop)
               {
                 if (RECVLength > 0)
                 {
@@ -606,6 +606,9 @@ namespace GURU.Core.Data.IQ
                 // and nothing is written.
                 RECVLength = TCPClient.Receive(TCPBuffer);
               }
+
+              // The peer closed the connection, so receiving ends.
+              if (RECVLength == 0) break;
 
               if (RECVLength > 0)
               {
