@@ -147,29 +147,33 @@ namespace GURU.Core.IO
             try
                 {
                 // The cached handle is looked up again whenever the object's type differs from the
-                // handle's DeclaringType.
-                if (pipelineProp == null || pipelineProp.DeclaringType != d.GetType())
+                // handle's DeclaringType. Each handle is read into a local once, so another thread
+                // that swaps the cache cannot change it between the check and the use.
+                PropertyInfo pipelineInfo = pipelineProp;
+                if (pipelineInfo == null || pipelineInfo.DeclaringType != d.GetType())
                     {
-                    pipelineProp = d.GetType().GetProperty("InternalFilterPipeline", AnyInstance);
+                    pipelineProp = pipelineInfo = d.GetType().GetProperty("InternalFilterPipeline", AnyInstance);
                     }
-                object pipeline = pipelineProp == null ? null : pipelineProp.GetValue(d);
+                object pipeline = pipelineInfo == null ? null : pipelineInfo.GetValue(d);
                 if (pipeline == null) { return false; }
 
-                if (descriptionsProp == null || descriptionsProp.DeclaringType != pipeline.GetType())
+                PropertyInfo descriptionsInfo = descriptionsProp;
+                if (descriptionsInfo == null || descriptionsInfo.DeclaringType != pipeline.GetType())
                     {
-                    descriptionsProp = pipeline.GetType().GetProperty("FilterDescriptions", AnyInstance);
+                    descriptionsProp = descriptionsInfo = pipeline.GetType().GetProperty("FilterDescriptions", AnyInstance);
                     }
-                Array descriptions = descriptionsProp == null ? null : descriptionsProp.GetValue(pipeline) as Array;
+                Array descriptions = descriptionsInfo == null ? null : descriptionsInfo.GetValue(pipeline) as Array;
                 if (descriptions == null) { return false; }
 
                 foreach (object description in descriptions)
                     {
-                    if (identifierProp == null || identifierProp.DeclaringType != description.GetType())
+                    PropertyInfo identifierInfo = identifierProp;
+                    if (identifierInfo == null || identifierInfo.DeclaringType != description.GetType())
                         {
-                        identifierProp = description.GetType().GetProperty("Identifier", AnyInstance);
+                        identifierProp = identifierInfo = description.GetType().GetProperty("Identifier", AnyInstance);
                         }
                     // Convert.ToInt32 accepts whichever integer type the identifier is stored as.
-                    if (identifierProp != null && Convert.ToInt32(identifierProp.GetValue(description)) == 2)
+                    if (identifierInfo != null && Convert.ToInt32(identifierInfo.GetValue(description)) == 2)
                         {
                         return true;
                         }

@@ -64,6 +64,7 @@ namespace GURU.Core.Tests
             var png8 = new GrayscalePNG(Png(rows8, 16, 8), 8);
             Assert.Equal((16, 30, 1), (png8.Width, png8.Height, (int)png8.BytesPerPixel));
             Assert.Equal(rows8, png8.ImageData2D);
+            Assert.Equal(rows8.SelectMany(r => r), png8.ImageData);
 
             byte[][] rows16 = Rows(10, 12);
             byte[] file = new byte[3].Concat(Png(rows16, 6, 16)).Concat(new byte[5]).ToArray();

@@ -77,7 +77,7 @@ namespace GURU.Core.IO.Files
                 while (got < all.Length && (r = ds.Read(all, got, all.Length - got)) > 0) got += r;
                 if (got < all.Length) throw new InvalidDataException("png image data is truncated");
             }
-            ImageData = all;
+            ImageData = new byte[(long)Height * rowBytes]; // the unfiltered rows, one after another
             ImageData2D = new byte[Height][];
             byte[] prev = new byte[rowBytes];
             int src = 0;
@@ -118,6 +118,7 @@ namespace GURU.Core.IO.Files
                         throw new InvalidDataException("bad png filter type " + type);
                 }
                 ImageData2D[y] = row;
+                Buffer.BlockCopy(row, 0, ImageData, y * rowBytes, rowBytes);
                 prev = row;
                 src += rowBytes;
             }
