@@ -313,9 +313,9 @@ namespace GURU.Core.ALPACAS
                     }
                 }
                 
-                Wrapper<bool> lr = new Wrapper<bool>();
+                Wrapper<bool> exit_trigger = new Wrapper<bool>();
 			    // A new tracking thread is started every time privileges are loaded.
-			    ThreadManager.LaunchThread(new System.Threading.ThreadStart(Client.PollTracking), ref lr, "ALPACAS tracking", ThreadPriority.Normal);
+			    ThreadManager.LaunchThread(new System.Threading.ThreadStart(Client.PollTracking), ref exit_trigger, "ALPACAS tracking", ThreadPriority.Normal);
             }
 
             // The sequence numbers reset with the histories, so the next polls start from zero.
@@ -353,17 +353,17 @@ namespace GURU.Core.ALPACAS
 
                 // Start polling chat server.
                 {
-                    Wrapper<bool> lr = new Wrapper<bool>();
-                    ThreadManager.LaunchThread(new System.Threading.ThreadStart(Client.PollChat), ref lr, "ALPACAS chat poller", ThreadPriority.Normal);
+                    Wrapper<bool> exit_trigger = new Wrapper<bool>();
+                    ThreadManager.LaunchThread(new System.Threading.ThreadStart(Client.PollChat), ref exit_trigger, "ALPACAS chat poller", ThreadPriority.Normal);
                 }
             }
             
             // Start processing API calls in the call queue if needed.
             {
-                Wrapper<bool> lr = new Wrapper<bool>();
+                Wrapper<bool> exit_trigger = new Wrapper<bool>();
 			    // The queue processor is always started because the share and location calls
 			    // depend on it, even without chat or tracking.
-			    ThreadManager.LaunchThread(new System.Threading.ThreadStart(ProcessCallQueue), ref lr, "ALPACAS call processor", ThreadPriority.Normal);
+			    ThreadManager.LaunchThread(new System.Threading.ThreadStart(ProcessCallQueue), ref exit_trigger, "ALPACAS call processor", ThreadPriority.Normal);
             }
         }
 
@@ -649,8 +649,8 @@ namespace GURU.Core.ALPACAS
                             for (int i = 0 ; i < num_uids ; i++)
                             {
                                 Int64 uid = buff.ReadInt64();
-                                UInt16 uuLen = buff.ReadUInt16();
-                                string username = new string(buff.ReadChars(uuLen));
+                                UInt16 username_len = buff.ReadUInt16();
+                                string username = new string(buff.ReadChars(username_len));
                                 user_id_map.Add(uid, username);
                             }
 
