@@ -698,10 +698,10 @@ namespace GURU.Core.ALPACAS
 
                                 new_message.RecipientType = recipient_type;
                                 new_message.RecipientID = recipient_id;
-                                // Only recipient type 0 gets a name, and that recipient must be in
+                                // Only a user recipient gets a name, and that recipient must be in
                                 // the user table or the lookup throws. The share calls here all
-                                // use type "1".
-                                if (new_message.RecipientType == 0) { new_message.RecipientName = user_id_map[recipient_id]; }
+                                // go to a group.
+                                if (new_message.RecipientType == (byte)ChatTarget.User) { new_message.RecipientName = user_id_map[recipient_id]; }
 
                                 new_message.Content = message;
 
@@ -826,7 +826,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("depl_name", Name);
             api_params.Add("hash", Hash);
@@ -845,7 +845,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("anno_name", Name);
             api_params.Add("annotation", new string(Annotation.Select( x => (char)x ).ToArray()));
@@ -870,7 +870,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             api_params.Add("latitude", Latitude.ToString(CultureInfo.InvariantCulture));
@@ -884,7 +884,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             CallQueue.Enqueue(new APICall("dprm", api_params));
@@ -896,7 +896,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             api_params.Add("latitude", Latitude.ToString(CultureInfo.InvariantCulture));
@@ -910,7 +910,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             CallQueue.Enqueue(new APICall("rdrm", api_params));
@@ -922,7 +922,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             api_params.Add("latitude", Latitude.ToString(CultureInfo.InvariantCulture));
@@ -936,7 +936,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             CallQueue.Enqueue(new APICall("mnrm", api_params));
@@ -948,7 +948,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             api_params.Add("latitude", Latitude.ToString(CultureInfo.InvariantCulture));
@@ -962,7 +962,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             api_params.Add("content", Name);
             CallQueue.Enqueue(new APICall("nmrm", api_params));
@@ -974,7 +974,7 @@ namespace GURU.Core.ALPACAS
             api_params.Add("msg_seqn", ChatMessageSeqn.ToString());
             api_params.Add("ack_req_seqn", ACKRequestSeqn.ToString());
             api_params.Add("ack_rsp_seqn", ACKResponseSeqn.ToString());
-            api_params.Add("recip_type", "1");
+            api_params.Add("recip_type", Convert.ToByte(ChatTarget.Group).ToString());
             api_params.Add("recip_id", RecipientID.ToString());
             CallQueue.Enqueue(new APICall("dpcl", api_params));
         }
