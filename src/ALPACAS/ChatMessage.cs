@@ -18,9 +18,9 @@ namespace GURU.Core.ALPACAS
         {
             if (RecipientType == (byte)ChatTarget.User)
             {
-                long Sender = SenderID;
-                if (Sender == Client.UserID) Sender = RecipientID;
-                return new Tuple<byte, long>(RecipientType, Sender);
+                long OtherParty = SenderID;
+                if (OtherParty == Client.UserID) OtherParty = RecipientID;
+                return new Tuple<byte, long>(RecipientType, OtherParty);
             }
             else return new Tuple<byte, long>(RecipientType, RecipientID);
         }
