@@ -132,11 +132,11 @@ namespace GURU.Core.ALPACAS
 		public Single ThetaE = Single.NegativeInfinity;
 		public Single ThetaV = Single.NegativeInfinity;
 
-		public ALPACASPosition(Int64 SequenceNumber, Int64 Label, Int32 Style, Double Latitude, Double Longitude, Single Altitude, UInt32 Time, UInt32 Duration)
+		public ALPACASPosition(Int64 SequenceNumber, Int64 LabelIndex, Int32 StyleIndex, Double Latitude, Double Longitude, Single Altitude, UInt32 Time, UInt32 Duration)
 		{
 			this.SequenceNumber = SequenceNumber;
-			this.LabelIndex = Label;
-			this.StyleIndex = Style;
+			this.LabelIndex = LabelIndex;
+			this.StyleIndex = StyleIndex;
 			this.Latitude = Latitude;
 			this.Longitude = Longitude;
 			this.Altitude = Altitude;

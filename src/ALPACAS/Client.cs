@@ -511,8 +511,8 @@ namespace GURU.Core.ALPACAS
                         // Each position record is 48 bytes, so 100 positions take 4800 bytes.
                         pos_set.Positions[i] = new ALPACASPosition(
                             SequenceNumber: trak_buffer.ReadInt64(),
-                            Label: trak_buffer.ReadInt64(),
-                            Style: trak_buffer.ReadInt32(),
+                            LabelIndex: trak_buffer.ReadInt64(),
+                            StyleIndex: trak_buffer.ReadInt32(),
                             Latitude: trak_buffer.ReadDouble(),
                             Longitude: trak_buffer.ReadDouble(),
                             Altitude: trak_buffer.ReadSingle(),

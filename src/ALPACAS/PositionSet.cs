@@ -168,12 +168,12 @@ namespace GURU.Core.ALPACAS
 
 
     // Our basic, required initializer.
-    public ALPACASPosition(long SequenceNumber, long Label, int Style,
+    public ALPACASPosition(long SequenceNumber, long LabelIndex, int StyleIndex,
       double Latitude, double Longitude, float Altitude, uint Time, uint Duration)
     {
       this.SequenceNumber = SequenceNumber;
-      this.LabelIndex = Label;
-      this.StyleIndex = Style;
+      this.LabelIndex = LabelIndex;
+      this.StyleIndex = StyleIndex;
       this.Latitude = Latitude;
       this.Longitude = Longitude;
       this.Altitude = Altitude;
