@@ -10,9 +10,9 @@ namespace GURU.Core.ALPACAS
     // We currently recognize the style types as described in the video standard.
     // Any style fields not recognized by the parser are simply discarded.
     // In the future, we may widen the style fields to accommodate additional style fields. 
-    // Position messages may also be labelled with a set of text strings."
-    // The labels are part of the group, to accomodate for the localized encoding described in"
-    // the ALPACAS video standard."
+    // Position messages may also be labelled with a set of text strings.
+    // The labels are part of the group, to accomodate for the localized encoding described in
+    // the ALPACAS video standard.
 
     // Group ID: The identifier for the group of actors moving together.
     // This may be a flight, a ship, a carrier group, an exercised armor division, 
