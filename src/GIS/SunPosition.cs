@@ -37,13 +37,13 @@ namespace GURU.Core.GIS
             // Sidereal Time
             double siderealTimeHours = 6.6974 + 2400.0513 * julianCenturies;
             // Sidereal time advances faster than UT by the ratio 366.2422/365.2422.
-            double siderealTimeUT = siderealTimeHours + (366.2422 / 365.2422) * (double)dateTime.TimeOfDay.TotalHours;
+            double siderealTimeUT = siderealTimeHours + (366.2422 / 365.2422) * dateTime.TimeOfDay.TotalHours;
             // Multiplying by 15 turns hours into degrees. Adding longitude gives local sidereal
             // time, so longitude must be east-positive.
             double siderealTime = siderealTimeUT * 15 + longitude;
 
             // Refine to number of days (fractional) to specific time.
-            julianDate = julianDate + (double)dateTime.TimeOfDay.TotalHours / 24.0;
+            julianDate = julianDate + dateTime.TimeOfDay.TotalHours / 24.0;
             julianCenturies = julianDate / 36525.0;
 
             // Solar Coordinates
