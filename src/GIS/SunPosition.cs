@@ -71,13 +71,13 @@ namespace GURU.Core.GIS
 
             double altitude = Math.Asin(Math.Sin(latitude * Deg2Rad) * Math.Sin(declination) + Math.Cos(latitude * Deg2Rad) * Math.Cos(declination) * Math.Cos(hourAngle));
 
-            // Nominator and denominator for calculating Azimuth angle.
-            double azimuthNadir = -Math.Sin(hourAngle);
+            // Numerator and denominator for calculating Azimuth angle.
+            double azimuthNumerator = -Math.Sin(hourAngle);
             double azimuthDenominator = Math.Tan(declination) * Math.Cos(latitude * Deg2Rad) - Math.Sin(latitude * Deg2Rad) * Math.Cos(hourAngle);
             // Atan alone covers only (-90°, 90°). The branches below put the angle in its quadrant
             // so the result lies in [0, 2π). A zero denominator gives ±infinity, and Atan then
             // returns ±π/2.
-            double azimuth = Math.Atan(azimuthNadir / azimuthDenominator);
+            double azimuth = Math.Atan(azimuthNumerator / azimuthDenominator);
 
             if (azimuthDenominator < 0)
             {
@@ -85,7 +85,7 @@ namespace GURU.Core.GIS
             }
             else
             {
-                if (azimuthNadir < 0)
+                if (azimuthNumerator < 0)
                 {
                     azimuth = azimuth + (2 * Math.PI);
                 }
