@@ -93,12 +93,12 @@ namespace GURU.Core.Algorithms
 			{
 				if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 				{
-					VDA[g] = -1;
+					VDA[g] = (int)Zhang2D.ProcessingFlag.Missing;
 				}
 				else
 				{
 					VEL[g] = GetBestFold(Vr, VEL[g], Nyquist);
-					VDA[g] = 11; //11 indicates the ray primitive is high-confidence already, do no processing.
+					VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence; //the ray primitive is high-confidence already, do no processing.
 				}
 			}
 
@@ -111,13 +111,13 @@ namespace GURU.Core.Algorithms
 					// own value.
 					if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 					{
-						NeighborVDA[i][g] = -1; //leave the missingness
+						NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Missing; //leave the missingness
 					}
 					else
 					{
-						if (VDA[g] == -1 || VDA[g] == 0)
+						if (VDA[g] == (int)Zhang2D.ProcessingFlag.Missing || VDA[g] == (int)Zhang2D.ProcessingFlag.Unprocessed)
 						{
-							NeighborVDA[i][g] = 0;
+							NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						}
 						else
 						{
@@ -126,14 +126,14 @@ namespace GURU.Core.Algorithms
 
 							// Neighbour gates more than 0.8*Nyquist away are left unfolded and
 							// flagged Unprocessed.
-							if (VDA[g] == 11 && Math.Abs(lArr[g] - Vr) < (Nyquist * 0.8)) //if we have high confidence and the two are similar
+							if (VDA[g] == (int)Zhang2D.ProcessingFlag.HighConfidence && Math.Abs(lArr[g] - Vr) < (Nyquist * 0.8)) //if we have high confidence and the two are similar
 							{
 								lArr[g] = GetBestFold(Vr, lArr[g], Nyquist);
-								NeighborVDA[i][g] = 11;
+								NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
 							else
 							{
-								NeighborVDA[i][g] = 0;
+								NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 							}
 						}
 					}
@@ -157,9 +157,9 @@ namespace GURU.Core.Algorithms
 			{
 				if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 				{
-					VDA[g] = -1;
+					VDA[g] = (int)Zhang2D.ProcessingFlag.Missing;
 				}
-				else if (VDA[g] != 10)
+				else if (VDA[g] != (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 				{
 					// Gates already FPAzimuthal keep their flag. Setting FPAzimuthal never alters
 					// VEL.
@@ -173,7 +173,7 @@ namespace GURU.Core.Algorithms
 					}
 					else
 					{
-						VDA[g] = 0;
+						VDA[g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 					}
 				}
 			}
@@ -205,7 +205,7 @@ namespace GURU.Core.Algorithms
 					}
 					else
 					{
-						VDA[i] = 0;
+						VDA[i] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						break;
 					}
 				}
@@ -227,7 +227,7 @@ namespace GURU.Core.Algorithms
 					}
 					else
 					{
-						VDA[i] = 0;
+						VDA[i] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						break;
 					}
 				}
@@ -255,14 +255,14 @@ namespace GURU.Core.Algorithms
 			List<int> Gates = new List<int>(VEL.Length);
 			for (i = MidUR - 1; i >= 0; i--)
 			{
-				if (VDA[i] != -1 & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
 					Gates.Add(i);
 				}
 			}
 			for (i = MidUR; i < VDA.Length; i++)
 			{
-				if (VDA[i] != -1 & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
 					Gates.Add(i);
 				}
@@ -628,7 +628,7 @@ namespace GURU.Core.Algorithms
 				AB[i] = S;
 				AT[i] = S2;
 
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					S2++;
 
@@ -656,7 +656,7 @@ namespace GURU.Core.Algorithms
 				BB[i] = S;
 				BT[i] = S2;
 
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					S2++;
 
@@ -678,7 +678,7 @@ namespace GURU.Core.Algorithms
 
 			for (int i = 0; i < VDA.Length; i++)
 			{
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					// Needs at least MinRange non-missing gates on each side.
 					if (AT[i] >= MinRange && BT[i] >= MinRange) T[i] = true; //thats a true
@@ -697,7 +697,7 @@ namespace GURU.Core.Algorithms
 
 			for (int i = 1; i < VEL.Length; i++)
 			{
-				if (VDA[i] != -1 && VDA[i - 1] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing && VDA[i - 1] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					// V marks a jump between gate i-1 and gate i; pairs that include a missing
 					// gate never count.
