@@ -376,10 +376,10 @@ namespace GURU.Core.Algorithms
 			{
 				if (VDA[g] != (int)Zhang2D.ProcessingFlag.Missing && VDA[g] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
-					Single? Azi = AzimuthalBelief[g];
-					Single? PrvRadial;
+					Single Azi = AzimuthalBelief[g];
+					Single PrvRadial;
 					int M1;
-					Single? NxtRadial;
+					Single NxtRadial;
 					int M2;
 
 					PrvRadial = GetMultipassRadialReferenceVelocity(VEL, VDA, g, -1, M_Radial, BlindThreshold * Nyquist, out M1);
@@ -390,21 +390,21 @@ namespace GURU.Core.Algorithms
 					// The side whose reference needed the smaller offset wins, and a tie goes to
 					// the lower-index side. With no reference on either side, the gate is left as
 					// it is.
-					if (!Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial) && Math.Abs(M1) <= Math.Abs(M2))
+					if (!Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial) && Math.Abs(M1) <= Math.Abs(M2))
 					{
-						Radial = (Single)PrvRadial;
+						Radial = PrvRadial;
 					}
-					else if (!Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial) && Math.Abs(M2) < Math.Abs(M1))
+					else if (!Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial) && Math.Abs(M2) < Math.Abs(M1))
 					{
-						Radial = (Single)NxtRadial;
+						Radial = NxtRadial;
 					}
-					else if (!Single.IsNegativeInfinity((Single)PrvRadial) && Single.IsNegativeInfinity((Single)NxtRadial))
+					else if (!Single.IsNegativeInfinity(PrvRadial) && Single.IsNegativeInfinity(NxtRadial))
 					{
-						Radial = (Single)PrvRadial;
+						Radial = PrvRadial;
 					}
-					else if (Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial))
+					else if (Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial))
 					{
-						Radial = (Single)NxtRadial;
+						Radial = NxtRadial;
 					}
 					else
 					{
@@ -419,7 +419,7 @@ namespace GURU.Core.Algorithms
 						{
 							// Agreement with the azimuthal belief as well lifts the gate to
 							// HighConfidence; otherwise it is held as LCRadial.
-							if (!Single.IsNegativeInfinity((Single)Azi) && Math.Abs(VEL[g] - (Single)Azi) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Azi) && Math.Abs(VEL[g] - Azi) < (BlindThreshold * Nyquist))
 							{
 								VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
@@ -441,7 +441,7 @@ namespace GURU.Core.Algorithms
 					{
 						if (VDA[g] == (int)Zhang2D.ProcessingFlag.Unprocessed || VDA[g] == (int)Zhang2D.ProcessingFlag.LCRadial)
 						{
-							if (!Single.IsNegativeInfinity((Single)Azi) && Math.Abs(Solution - (Single)Azi) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Azi) && Math.Abs(Solution - Azi) < (BlindThreshold * Nyquist))
 							{
 								VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
