@@ -337,8 +337,7 @@ namespace GURU.Core.Algorithms
 				// mismatch ends that direction.
 				if (VDA[g] != (int)Zhang2D.ProcessingFlag.HighConfidence & VDA[g] != (int)Zhang2D.ProcessingFlag.Missing && VDA[g] != (int)Zhang2D.ProcessingFlag.Unprocessed)
 				{
-					int i1 = g;
-					for (int g2 = i1 + 1; g2 < VEL.Length; g2++)
+					for (int g2 = g + 1; g2 < VEL.Length; g2++)
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
@@ -353,7 +352,7 @@ namespace GURU.Core.Algorithms
 							else break;
 						}
 					}
-					for (int g2 = i1 - 1; g2 >= 0; g2--)
+					for (int g2 = g - 1; g2 >= 0; g2--)
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
