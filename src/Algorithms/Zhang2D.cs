@@ -149,7 +149,7 @@ namespace GURU.Core.Algorithms
 		public static void ProcessRayFirstPass(Int32 r, Single[] VEL, Single[] VDA, Single[][] PrvVEL, Single[][] PrvVDA, Single Nyquist, Single GateSize, Int32 M_Azimuthal = 0, Int32 M_Radial = 0)
 		{
 			Single BlindThreshold = 0.8f;
-			float AzimuthalReference;
+			float Reference;
 			int i;
 
 			#region High Confidence Identification
@@ -163,9 +163,9 @@ namespace GURU.Core.Algorithms
 				{
 					// Gates already FPAzimuthal keep their flag. Setting FPAzimuthal never alters
 					// VEL.
-					AzimuthalReference = GetFirstPassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist);
+					Reference = GetFirstPassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(AzimuthalReference - VEL[g]) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(Reference - VEL[g]) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
@@ -194,13 +194,13 @@ namespace GURU.Core.Algorithms
 
 					// Direction -1 takes the reference from lower-index gates, the ones already
 					// walked.
-					AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, -1, M_Radial, BlindThreshold * Nyquist);
+					Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, -1, M_Radial, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[i] - AzimuthalReference) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[i] - Reference) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
-						VEL[i] = GetBestFold(AzimuthalReference, VEL[i], Nyquist);
+						VEL[i] = GetBestFold(Reference, VEL[i], Nyquist);
 						VDA[i] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 					}
 					else
@@ -216,13 +216,13 @@ namespace GURU.Core.Algorithms
 
 					if (VDA[i] == (int)Zhang2D.ProcessingFlag.Missing || VDA[i] == (int)Zhang2D.ProcessingFlag.HighConfidence) break;
 
-					AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, 1, M_Radial, BlindThreshold * Nyquist);
+					Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, 1, M_Radial, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[i] - AzimuthalReference) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[i] - Reference) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
-						VEL[i] = GetBestFold(AzimuthalReference, VEL[i], Nyquist);
+						VEL[i] = GetBestFold(Reference, VEL[i], Nyquist);
 						VDA[i] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 					}
 					else
@@ -244,7 +244,7 @@ namespace GURU.Core.Algorithms
 		public static void ProcessRayMultipass(Int32 r, Single[] VEL, Single[] VDA, Single[][] PrvVEL, Single[][] PrvVDA, Single[][] NxtVEL, Single[][] NxtVDA, Single Nyquist, Single GateSize, Int32 M_Azimuthal = 0, Int32 M_Radial = 0)
 		{
 			Single BlindThreshold = 0.8f;
-			float AzimuthalReference;
+			float Reference;
 			int i;
 
 			// GateSize 250 gives MidUR 80, so gates run from 79 down to 0, then from 80 outward.
@@ -277,19 +277,19 @@ namespace GURU.Core.Algorithms
 				{
 					//Zhang (2005) uses 1/3Nv for LC azimuthal processing
 					int FoundM;
-					AzimuthalReference = GetMultipassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM);
+					Reference = GetMultipassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM);
 
-					if (Single.IsNegativeInfinity(AzimuthalReference))
+					if (Single.IsNegativeInfinity(Reference))
 					{
 						int FoundM2;
-						AzimuthalReference = GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
+						Reference = GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
 					}
 
-					AzimuthalBelief[g] = AzimuthalReference;
+					AzimuthalBelief[g] = Reference;
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference))
+					if (!Single.IsNegativeInfinity(Reference))
 					{
-						Single Solution = GetBestFold(AzimuthalReference, VEL[g], Nyquist);
+						Single Solution = GetBestFold(Reference, VEL[g], Nyquist);
 
 						// An unchanged fold means the azimuthal reference agrees. Radial-only
 						// gates become HighConfidence and unprocessed ones LCAzimuthal.
@@ -341,9 +341,9 @@ namespace GURU.Core.Algorithms
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
-							AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, -1, M_Radial, BlindThreshold * Nyquist);
+							Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, -1, M_Radial, BlindThreshold * Nyquist);
 
-							if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[g2] - AzimuthalReference) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[g2] - Reference) < (BlindThreshold * Nyquist))
 							{
 								//good match, update state
 								//move on.
@@ -356,9 +356,9 @@ namespace GURU.Core.Algorithms
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
-							AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, 1, M_Radial, BlindThreshold * Nyquist);
+							Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, 1, M_Radial, BlindThreshold * Nyquist);
 
-							if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[g2] - AzimuthalReference) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[g2] - Reference) < (BlindThreshold * Nyquist))
 							{
 								//good match, update state
 								//move on.
