@@ -93,12 +93,12 @@ namespace GURU.Core.Algorithms
 			{
 				if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 				{
-					VDA[g] = -1;
+					VDA[g] = (int)Zhang2D.ProcessingFlag.Missing;
 				}
 				else
 				{
 					VEL[g] = GetBestFold(Vr, VEL[g], Nyquist);
-					VDA[g] = 11; //11 indicates the ray primitive is high-confidence already, do no processing.
+					VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence; //the ray primitive is high-confidence already, do no processing.
 				}
 			}
 
@@ -111,13 +111,13 @@ namespace GURU.Core.Algorithms
 					// own value.
 					if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 					{
-						NeighborVDA[i][g] = -1; //leave the missingness
+						NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Missing; //leave the missingness
 					}
 					else
 					{
-						if (VDA[g] == -1 || VDA[g] == 0)
+						if (VDA[g] == (int)Zhang2D.ProcessingFlag.Missing || VDA[g] == (int)Zhang2D.ProcessingFlag.Unprocessed)
 						{
-							NeighborVDA[i][g] = 0;
+							NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						}
 						else
 						{
@@ -126,14 +126,14 @@ namespace GURU.Core.Algorithms
 
 							// Neighbour gates more than 0.8*Nyquist away are left unfolded and
 							// flagged Unprocessed.
-							if (VDA[g] == 11 && Math.Abs(lArr[g] - Vr) < (Nyquist * 0.8)) //if we have high confidence and the two are similar
+							if (VDA[g] == (int)Zhang2D.ProcessingFlag.HighConfidence && Math.Abs(lArr[g] - Vr) < (Nyquist * 0.8)) //if we have high confidence and the two are similar
 							{
 								lArr[g] = GetBestFold(Vr, lArr[g], Nyquist);
-								NeighborVDA[i][g] = 11;
+								NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
 							else
 							{
-								NeighborVDA[i][g] = 0;
+								NeighborVDA[i][g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 							}
 						}
 					}
@@ -149,7 +149,7 @@ namespace GURU.Core.Algorithms
 		public static void ProcessRayFirstPass(Int32 r, Single[] VEL, Single[] VDA, Single[][] PrvVEL, Single[][] PrvVDA, Single Nyquist, Single GateSize, Int32 M_Azimuthal = 0, Int32 M_Radial = 0)
 		{
 			Single BlindThreshold = 0.8f;
-			float AzimuthalReference;
+			float Reference;
 			int i;
 
 			#region High Confidence Identification
@@ -157,15 +157,15 @@ namespace GURU.Core.Algorithms
 			{
 				if (Single.IsNegativeInfinity(VEL[g]) || Single.IsNaN(VEL[g]))
 				{
-					VDA[g] = -1;
+					VDA[g] = (int)Zhang2D.ProcessingFlag.Missing;
 				}
-				else if (VDA[g] != 10)
+				else if (VDA[g] != (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 				{
 					// Gates already FPAzimuthal keep their flag. Setting FPAzimuthal never alters
 					// VEL.
-					AzimuthalReference = GetFirstPassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist);
+					Reference = GetFirstPassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(AzimuthalReference - VEL[g]) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(Reference - VEL[g]) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
@@ -173,7 +173,7 @@ namespace GURU.Core.Algorithms
 					}
 					else
 					{
-						VDA[g] = 0;
+						VDA[g] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 					}
 				}
 			}
@@ -194,18 +194,18 @@ namespace GURU.Core.Algorithms
 
 					// Direction -1 takes the reference from lower-index gates, the ones already
 					// walked.
-					AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, -1, M_Radial, BlindThreshold * Nyquist);
+					Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, -1, M_Radial, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[i] - AzimuthalReference) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[i] - Reference) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
-						VEL[i] = GetBestFold(AzimuthalReference, VEL[i], Nyquist);
+						VEL[i] = GetBestFold(Reference, VEL[i], Nyquist);
 						VDA[i] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 					}
 					else
 					{
-						VDA[i] = 0;
+						VDA[i] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						break;
 					}
 				}
@@ -216,18 +216,18 @@ namespace GURU.Core.Algorithms
 
 					if (VDA[i] == (int)Zhang2D.ProcessingFlag.Missing || VDA[i] == (int)Zhang2D.ProcessingFlag.HighConfidence) break;
 
-					AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, 1, M_Radial, BlindThreshold * Nyquist);
+					Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, i, 1, M_Radial, BlindThreshold * Nyquist);
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[i] - AzimuthalReference) < (BlindThreshold * Nyquist))
+					if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[i] - Reference) < (BlindThreshold * Nyquist))
 					{
 						//good match, update state
 						//move on.
-						VEL[i] = GetBestFold(AzimuthalReference, VEL[i], Nyquist);
+						VEL[i] = GetBestFold(Reference, VEL[i], Nyquist);
 						VDA[i] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 					}
 					else
 					{
-						VDA[i] = 0;
+						VDA[i] = (int)Zhang2D.ProcessingFlag.Unprocessed;
 						break;
 					}
 				}
@@ -244,7 +244,7 @@ namespace GURU.Core.Algorithms
 		public static void ProcessRayMultipass(Int32 r, Single[] VEL, Single[] VDA, Single[][] PrvVEL, Single[][] PrvVDA, Single[][] NxtVEL, Single[][] NxtVDA, Single Nyquist, Single GateSize, Int32 M_Azimuthal = 0, Int32 M_Radial = 0)
 		{
 			Single BlindThreshold = 0.8f;
-			float AzimuthalReference;
+			float Reference;
 			int i;
 
 			// GateSize 250 gives MidUR 80, so gates run from 79 down to 0, then from 80 outward.
@@ -255,14 +255,14 @@ namespace GURU.Core.Algorithms
 			List<int> Gates = new List<int>(VEL.Length);
 			for (i = MidUR - 1; i >= 0; i--)
 			{
-				if (VDA[i] != -1 & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
 					Gates.Add(i);
 				}
 			}
 			for (i = MidUR; i < VDA.Length; i++)
 			{
-				if (VDA[i] != -1 & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing & VDA[i] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
 					Gates.Add(i);
 				}
@@ -277,19 +277,19 @@ namespace GURU.Core.Algorithms
 				{
 					//Zhang (2005) uses 1/3Nv for LC azimuthal processing
 					int FoundM;
-					AzimuthalReference = GetMultipassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM);
+					Reference = GetMultipassAzimuthalReferenceVelocity(PrvVEL, PrvVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM);
 
-					if (Single.IsNegativeInfinity(AzimuthalReference))
+					if (Single.IsNegativeInfinity(Reference))
 					{
 						int FoundM2;
-						AzimuthalReference = GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
+						Reference = GetMultipassAzimuthalReferenceVelocity(NxtVEL, NxtVDA, g, M_Azimuthal, BlindThreshold * Nyquist, out FoundM2);
 					}
 
-					AzimuthalBelief[g] = AzimuthalReference;
+					AzimuthalBelief[g] = Reference;
 
-					if (!Single.IsNegativeInfinity(AzimuthalReference))
+					if (!Single.IsNegativeInfinity(Reference))
 					{
-						Single Solution = GetBestFold(AzimuthalReference, VEL[g], Nyquist);
+						Single Solution = GetBestFold(Reference, VEL[g], Nyquist);
 
 						// An unchanged fold means the azimuthal reference agrees. Radial-only
 						// gates become HighConfidence and unprocessed ones LCAzimuthal.
@@ -337,14 +337,13 @@ namespace GURU.Core.Algorithms
 				// mismatch ends that direction.
 				if (VDA[g] != (int)Zhang2D.ProcessingFlag.HighConfidence & VDA[g] != (int)Zhang2D.ProcessingFlag.Missing && VDA[g] != (int)Zhang2D.ProcessingFlag.Unprocessed)
 				{
-					int i1 = g;
-					for (int g2 = i1 + 1; g2 < VEL.Length; g2++)
+					for (int g2 = g + 1; g2 < VEL.Length; g2++)
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
-							AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, -1, M_Radial, BlindThreshold * Nyquist);
+							Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, -1, M_Radial, BlindThreshold * Nyquist);
 
-							if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[g2] - AzimuthalReference) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[g2] - Reference) < (BlindThreshold * Nyquist))
 							{
 								//good match, update state
 								//move on.
@@ -353,13 +352,13 @@ namespace GURU.Core.Algorithms
 							else break;
 						}
 					}
-					for (int g2 = i1 - 1; g2 >= 0; g2--)
+					for (int g2 = g - 1; g2 >= 0; g2--)
 					{
 						if (VDA[g2] == (int)Zhang2D.ProcessingFlag.LCAzimuthal || VDA[g2] == (int)Zhang2D.ProcessingFlag.FPAzimuthal)
 						{
-							AzimuthalReference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, 1, M_Radial, BlindThreshold * Nyquist);
+							Reference = GetFirstPassRadialReferenceVelocity(VEL, VDA, g2, 1, M_Radial, BlindThreshold * Nyquist);
 
-							if (!Single.IsNegativeInfinity(AzimuthalReference) && Math.Abs(VEL[g2] - AzimuthalReference) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Reference) && Math.Abs(VEL[g2] - Reference) < (BlindThreshold * Nyquist))
 							{
 								//good match, update state
 								//move on.
@@ -376,10 +375,10 @@ namespace GURU.Core.Algorithms
 			{
 				if (VDA[g] != (int)Zhang2D.ProcessingFlag.Missing && VDA[g] != (int)Zhang2D.ProcessingFlag.HighConfidence)
 				{
-					Single? Azi = AzimuthalBelief[g];
-					Single? PrvRadial;
+					Single Azi = AzimuthalBelief[g];
+					Single PrvRadial;
 					int M1;
-					Single? NxtRadial;
+					Single NxtRadial;
 					int M2;
 
 					PrvRadial = GetMultipassRadialReferenceVelocity(VEL, VDA, g, -1, M_Radial, BlindThreshold * Nyquist, out M1);
@@ -390,21 +389,21 @@ namespace GURU.Core.Algorithms
 					// The side whose reference needed the smaller offset wins, and a tie goes to
 					// the lower-index side. With no reference on either side, the gate is left as
 					// it is.
-					if (!Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial) && Math.Abs(M1) <= Math.Abs(M2))
+					if (!Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial) && Math.Abs(M1) <= Math.Abs(M2))
 					{
-						Radial = (Single)PrvRadial;
+						Radial = PrvRadial;
 					}
-					else if (!Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial) && Math.Abs(M2) < Math.Abs(M1))
+					else if (!Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial) && Math.Abs(M2) < Math.Abs(M1))
 					{
-						Radial = (Single)NxtRadial;
+						Radial = NxtRadial;
 					}
-					else if (!Single.IsNegativeInfinity((Single)PrvRadial) && Single.IsNegativeInfinity((Single)NxtRadial))
+					else if (!Single.IsNegativeInfinity(PrvRadial) && Single.IsNegativeInfinity(NxtRadial))
 					{
-						Radial = (Single)PrvRadial;
+						Radial = PrvRadial;
 					}
-					else if (Single.IsNegativeInfinity((Single)PrvRadial) && !Single.IsNegativeInfinity((Single)NxtRadial))
+					else if (Single.IsNegativeInfinity(PrvRadial) && !Single.IsNegativeInfinity(NxtRadial))
 					{
-						Radial = (Single)NxtRadial;
+						Radial = NxtRadial;
 					}
 					else
 					{
@@ -419,7 +418,7 @@ namespace GURU.Core.Algorithms
 						{
 							// Agreement with the azimuthal belief as well lifts the gate to
 							// HighConfidence; otherwise it is held as LCRadial.
-							if (!Single.IsNegativeInfinity((Single)Azi) && Math.Abs(VEL[g] - (Single)Azi) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Azi) && Math.Abs(VEL[g] - Azi) < (BlindThreshold * Nyquist))
 							{
 								VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
@@ -441,7 +440,7 @@ namespace GURU.Core.Algorithms
 					{
 						if (VDA[g] == (int)Zhang2D.ProcessingFlag.Unprocessed || VDA[g] == (int)Zhang2D.ProcessingFlag.LCRadial)
 						{
-							if (!Single.IsNegativeInfinity((Single)Azi) && Math.Abs(Solution - (Single)Azi) < (BlindThreshold * Nyquist))
+							if (!Single.IsNegativeInfinity(Azi) && Math.Abs(Solution - Azi) < (BlindThreshold * Nyquist))
 							{
 								VDA[g] = (int)Zhang2D.ProcessingFlag.HighConfidence;
 							}
@@ -628,7 +627,7 @@ namespace GURU.Core.Algorithms
 				AB[i] = S;
 				AT[i] = S2;
 
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					S2++;
 
@@ -656,7 +655,7 @@ namespace GURU.Core.Algorithms
 				BB[i] = S;
 				BT[i] = S2;
 
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					S2++;
 
@@ -678,7 +677,7 @@ namespace GURU.Core.Algorithms
 
 			for (int i = 0; i < VDA.Length; i++)
 			{
-				if (VDA[i] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					// Needs at least MinRange non-missing gates on each side.
 					if (AT[i] >= MinRange && BT[i] >= MinRange) T[i] = true; //thats a true
@@ -697,7 +696,7 @@ namespace GURU.Core.Algorithms
 
 			for (int i = 1; i < VEL.Length; i++)
 			{
-				if (VDA[i] != -1 && VDA[i - 1] != -1)
+				if (VDA[i] != (int)Zhang2D.ProcessingFlag.Missing && VDA[i - 1] != (int)Zhang2D.ProcessingFlag.Missing)
 				{
 					// V marks a jump between gate i-1 and gate i; pairs that include a missing
 					// gate never count.

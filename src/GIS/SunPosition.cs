@@ -37,13 +37,13 @@ namespace GURU.Core.GIS
             // Sidereal Time
             double siderealTimeHours = 6.6974 + 2400.0513 * julianCenturies;
             // Sidereal time advances faster than UT by the ratio 366.2422/365.2422.
-            double siderealTimeUT = siderealTimeHours + (366.2422 / 365.2422) * (double)dateTime.TimeOfDay.TotalHours;
+            double siderealTimeUT = siderealTimeHours + (366.2422 / 365.2422) * dateTime.TimeOfDay.TotalHours;
             // Multiplying by 15 turns hours into degrees. Adding longitude gives local sidereal
             // time, so longitude must be east-positive.
             double siderealTime = siderealTimeUT * 15 + longitude;
 
             // Refine to number of days (fractional) to specific time.
-            julianDate = julianDate + (double)dateTime.TimeOfDay.TotalHours / 24.0;
+            julianDate = julianDate + dateTime.TimeOfDay.TotalHours / 24.0;
             julianCenturies = julianDate / 36525.0;
 
             // Solar Coordinates
@@ -71,13 +71,13 @@ namespace GURU.Core.GIS
 
             double altitude = Math.Asin(Math.Sin(latitude * Deg2Rad) * Math.Sin(declination) + Math.Cos(latitude * Deg2Rad) * Math.Cos(declination) * Math.Cos(hourAngle));
 
-            // Nominator and denominator for calculating Azimuth angle.
-            double azimuthNadir = -Math.Sin(hourAngle);
+            // Numerator and denominator for calculating Azimuth angle.
+            double azimuthNumerator = -Math.Sin(hourAngle);
             double azimuthDenominator = Math.Tan(declination) * Math.Cos(latitude * Deg2Rad) - Math.Sin(latitude * Deg2Rad) * Math.Cos(hourAngle);
             // Atan alone covers only (-90°, 90°). The branches below put the angle in its quadrant
             // so the result lies in [0, 2π). A zero denominator gives ±infinity, and Atan then
             // returns ±π/2.
-            double azimuth = Math.Atan(azimuthNadir / azimuthDenominator);
+            double azimuth = Math.Atan(azimuthNumerator / azimuthDenominator);
 
             if (azimuthDenominator < 0)
             {
@@ -85,7 +85,7 @@ namespace GURU.Core.GIS
             }
             else
             {
-                if (azimuthNadir < 0)
+                if (azimuthNumerator < 0)
                 {
                     azimuth = azimuth + (2 * Math.PI);
                 }
