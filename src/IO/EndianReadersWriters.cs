@@ -14,13 +14,13 @@ namespace GURU.Core.IO
         public BinaryReaderBE(System.IO.Stream m) : base(m) { }
 
         // endian reversal for multibyte reads
-        public override int ReadInt32() { return (int)Endian.Swap((uint)base.ReadUInt32()); }
+        public override int ReadInt32() { return (int)Endian.Swap(base.ReadUInt32()); }
         /// <summary>
         /// base.ReadUInt16 is little-endian on every host, so one swap yields the big-endian value.
         /// End of stream throws EndOfStreamException.
         /// </summary>
-        public override short ReadInt16() { return (short)Endian.Swap((ushort)base.ReadUInt16()); }
-        public override ushort ReadUInt16() { return Endian.Swap((ushort)base.ReadUInt16()); }
+        public override short ReadInt16() { return (short)Endian.Swap(base.ReadUInt16()); }
+        public override ushort ReadUInt16() { return Endian.Swap(base.ReadUInt16()); }
         public override float ReadSingle() {
             // Returns 0 at a clean end of stream, but throws if only part of the 4 bytes arrive.
             if (!Endian.ReadOrEnd(this, tmp, 4)) { return 0; }
@@ -31,7 +31,7 @@ namespace GURU.Core.IO
         /// ReadUInt32 is not overridden, so this swaps exactly once. Overriding ReadUInt32 to swap
         /// would turn this back into a little-endian read.
         /// </summary>
-        public uint ReadUInt32BE() { return Endian.Swap((uint)this.ReadUInt32()); }
+        public uint ReadUInt32BE() { return Endian.Swap(this.ReadUInt32()); }
 
         /// <summary>Allocation-free bulk byte read into a reused buffer.
         ///  Callers decode from the returned array immediately (do not retain).</summary>
@@ -111,11 +111,11 @@ namespace GURU.Core.IO
         /// <summary>
         /// base.ReadUInt64 throws EndOfStreamException when 8 bytes are not available.
         /// </summary>
-        public long ReadInt64BE() { return (long)Endian.Swap((ulong)base.ReadUInt64()); }
-        public ulong ReadUInt64BE() { return Endian.Swap((ulong)base.ReadUInt64()); }
-        public int ReadInt32BE() { return (int)Endian.Swap((uint)base.ReadUInt32()); }
-        public uint ReadUInt32BE() { return Endian.Swap((uint)base.ReadUInt32()); }
-        public short ReadInt16BE() { return (short)Endian.Swap((ushort)base.ReadUInt16()); }
+        public long ReadInt64BE() { return (long)Endian.Swap(base.ReadUInt64()); }
+        public ulong ReadUInt64BE() { return Endian.Swap(base.ReadUInt64()); }
+        public int ReadInt32BE() { return (int)Endian.Swap(base.ReadUInt32()); }
+        public uint ReadUInt32BE() { return Endian.Swap(base.ReadUInt32()); }
+        public short ReadInt16BE() { return (short)Endian.Swap(base.ReadUInt16()); }
         public ushort ReadUInt16BE()
             {
             // Unlike the other BE reads, any short read here throws a plain Exception, including a
