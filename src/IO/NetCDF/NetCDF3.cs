@@ -206,7 +206,7 @@ namespace GURU.Core.IO.NetCDF
                 case NcType.UShort: { var a = new ushort[n]; for (int i=0;i<n;i++) a[i] = (ushort)((b[2*i]<<8)|b[2*i+1]); return a; }
                 case NcType.Int:    { var a = new int[n];    for (int i=0;i<n;i++) a[i] = BE32(b,4*i); return a; }
                 case NcType.UInt:   { var a = new uint[n];   for (int i=0;i<n;i++) a[i] = (uint)BE32(b,4*i); return a; }
-                case NcType.Float:  { var a = new float[n];  for (int i=0;i<n;i++) a[i] = BitConverterEx.Int32BitsToSingle(BE32(b,4*i)); return a; }
+                case NcType.Float:  { var a = new float[n];  for (int i=0;i<n;i++) a[i] = BitConverter.Int32BitsToSingle(BE32(b,4*i)); return a; }
                 case NcType.Double: { var a = new double[n]; for (int i=0;i<n;i++) a[i] = BitConverter.Int64BitsToDouble(BE64(b,8*i)); return a; }
                 case NcType.Int64:  { var a = new long[n];   for (int i=0;i<n;i++) a[i] = BE64(b,8*i); return a; }
                 case NcType.UInt64: { var a = new ulong[n];  for (int i=0;i<n;i++) a[i] = (ulong)BE64(b,8*i); return a; }
@@ -264,11 +264,5 @@ namespace GURU.Core.IO.NetCDF
                 }
             }
         }
-    }
-
-    /// <summary>BitConverter has no Int32BitsToSingle on all TFMs.</summary>
-    internal static class BitConverterEx
-    {
-        public static float Int32BitsToSingle(int v) => BitConverter.ToSingle(BitConverter.GetBytes(v), 0);
     }
 }
