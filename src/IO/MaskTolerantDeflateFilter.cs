@@ -13,7 +13,7 @@ namespace GURU.Core.IO
     /// </summary>
     public sealed class MaskTolerantDeflateFilter : IH5Filter
         {
-        public ushort FilterId => 1;   // deflate
+        public ushort FilterId => DeflateFilter.Id;
         public string Name => "deflate";
 
         private static readonly DeflateFilter Inner = new DeflateFilter();

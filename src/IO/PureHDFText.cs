@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 using PureHDF;
+using PureHDF.Filters;
 using PureHDF.Selections;
 
 namespace GURU.Core.IO
@@ -173,7 +174,7 @@ namespace GURU.Core.IO
                         identifierProp = identifierInfo = description.GetType().GetProperty("Identifier", AnyInstance);
                         }
                     // Convert.ToInt32 accepts whichever integer type the identifier is stored as.
-                    if (identifierInfo != null && Convert.ToInt32(identifierInfo.GetValue(description)) == 2)
+                    if (identifierInfo != null && Convert.ToInt32(identifierInfo.GetValue(description)) == ShuffleFilter.Id)
                         {
                         return true;
                         }
