@@ -309,9 +309,7 @@ namespace GURU.Core.IO.Compression
         public static MemoryStream DecompressGZIP(string filePath)
         {
             byte[] bytes = System.IO.File.ReadAllBytes(filePath);
-            MemoryStream msRet = DecompressGZIP(bytes);
-
-            return msRet;
+            return DecompressGZIP(bytes);
         }
 
 
