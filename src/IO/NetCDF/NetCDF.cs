@@ -223,9 +223,9 @@ namespace GURU.Core.IO.NetCDF
 			// A single element prints without a separator, so a one-element array looks the same
 			// as a scalar.
 			if (a.Length == 1) return Convert.ToString(a.GetValue(0), CultureInfo.InvariantCulture);
-			var sb = new System.Collections.Generic.List<string>();
-			foreach (object o in a) sb.Add(Convert.ToString(o, CultureInfo.InvariantCulture));
-			return string.Join(",", sb);
+			var parts = new System.Collections.Generic.List<string>();
+			foreach (object o in a) parts.Add(Convert.ToString(o, CultureInfo.InvariantCulture));
+			return string.Join(",", parts);
 		}
 
 		/// <summary>The value at <paramref name="index"/> as a double (ignoring the variable's signedness
