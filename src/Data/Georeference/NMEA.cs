@@ -129,27 +129,27 @@ namespace GURU.Core.Data.Georeference
                             // the minutes. For example, "4807.038" gives 48 + 7.038/60 = 48.1173.
                             int LatDot = Parts[3].IndexOf('.');
                             int LonDot = Parts[5].IndexOf('.');
-                            double Latitude1, Latitude2, Longitude1, Longitude2, Speed, Bearing;
+                            double LatitudeDegrees, LatitudeMinutes, LongitudeDegrees, LongitudeMinutes, Speed, Bearing;
                             // A dot index below 2 also rejects empty fields, where IndexOf returns
                             // -1.
                             if (LatDot < 2 || LonDot < 2
-                                || !TryParseNumber(Parts[3].Substring(0, LatDot - 2), out Latitude1)
-                                || !TryParseNumber(Parts[3].Substring(LatDot - 2), out Latitude2)
-                                || !TryParseNumber(Parts[5].Substring(0, LonDot - 2), out Longitude1)
-                                || !TryParseNumber(Parts[5].Substring(LonDot - 2), out Longitude2)
+                                || !TryParseNumber(Parts[3].Substring(0, LatDot - 2), out LatitudeDegrees)
+                                || !TryParseNumber(Parts[3].Substring(LatDot - 2), out LatitudeMinutes)
+                                || !TryParseNumber(Parts[5].Substring(0, LonDot - 2), out LongitudeDegrees)
+                                || !TryParseNumber(Parts[5].Substring(LonDot - 2), out LongitudeMinutes)
                                 || !TryParseNumber(Parts[7], out Speed)
                                 || !TryParseNumber(Parts[8], out Bearing))
                                 continue;
 
-                            Latitude1 = Latitude1 * (Parts[4] == "S" ? -1 : 1);
+                            LatitudeDegrees = LatitudeDegrees * (Parts[4] == "S" ? -1 : 1);
                             // The hemisphere sign goes on both parts so their sum has a single
                             // sign.
-                            Latitude2 = Latitude2 / 60 * (Parts[4] == "S" ? -1 : 1);
-                            Longitude1 = Longitude1 * (Parts[6] == "W" ? -1 : 1);
-                            Longitude2 = Longitude2 / 60 * (Parts[6] == "W" ? -1 : 1);
+                            LatitudeMinutes = LatitudeMinutes / 60 * (Parts[4] == "S" ? -1 : 1);
+                            LongitudeDegrees = LongitudeDegrees * (Parts[6] == "W" ? -1 : 1);
+                            LongitudeMinutes = LongitudeMinutes / 60 * (Parts[6] == "W" ? -1 : 1);
 
-                            double Latitude = Latitude1 + Latitude2;
-                            double Longitude = Longitude1 + Longitude2;
+                            double Latitude = LatitudeDegrees + LatitudeMinutes;
+                            double Longitude = LongitudeDegrees + LongitudeMinutes;
 
                             // Below a speed of 25 in sentence units, the course is treated as
                             // unknown.
