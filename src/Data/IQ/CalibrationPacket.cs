@@ -132,7 +132,7 @@ namespace GURU.Core.Data.IQ
                 unused[i] = br.ReadInt32();
             }
 
-            RadarName = new String(br.ReadChars(32));
+            RadarName = new String(br.ReadChars(IWRF_MAX_RADAR_NAME));
 
 
         }

@@ -50,8 +50,8 @@ namespace GURU.Core.Data.IQ
             }
             // Fixed 32-character fields. new string keeps any trailing '\0' padding, so names can
             // end in null characters.
-            radar_name = new string(br.ReadChars(32));
-            site_name = new string(br.ReadChars(32));
+            radar_name = new string(br.ReadChars(IWRF_MAX_RADAR_NAME));
+            site_name = new string(br.ReadChars(IWRF_MAX_SITE_NAME));
         }
 
 
@@ -116,7 +116,7 @@ namespace GURU.Core.Data.IQ
             init_direction_up = br.ReadInt32();
             n_sweeps = br.ReadInt32();
             // All 512 slots are read whatever n_sweeps holds, because the record has a fixed size.
-            fixed_angles = new float[512];
+            fixed_angles = new float[IWRF_MAX_FIXED_ANGLES];
             for (int i = 0; i < fixed_angles.Length; i++)
             {
                 fixed_angles[i] = br.ReadSingle();
@@ -135,8 +135,8 @@ namespace GURU.Core.Data.IQ
             {
                 unused[i] = br.ReadSingle();
             }
-            segment_name = new string(br.ReadChars(32));
-            project_name = new string(br.ReadChars(32));
+            segment_name = new string(br.ReadChars(IWRF_MAX_SEGMENT_NAME));
+            project_name = new string(br.ReadChars(IWRF_MAX_PROJECT_NAME));
         }
 
 
@@ -312,12 +312,12 @@ namespace GURU.Core.Data.IQ
             offset_v = br.ReadSingle();
             // Both sample arrays always take 512 entries whatever n_samples holds, because the
             // layout is fixed.
-            samples_h = new Int32[512];
+            samples_h = new Int32[IWRF_N_TXSAMP];
             for (int i = 0; i < samples_h.Length; i++)
             {
                 samples_h[i] = br.ReadInt32();
             }
-            samples_v = new Int32[512];
+            samples_v = new Int32[IWRF_N_TXSAMP];
             for (int i = 0; i < samples_v.Length; i++)
             {
                 samples_v[i] = br.ReadInt32();
@@ -811,7 +811,7 @@ namespace GURU.Core.Data.IQ
             {
                 unused[i] = br.ReadInt32();
             }
-            RadarName = new string(br.ReadChars(32));
+            RadarName = new string(br.ReadChars(IWRF_MAX_RADAR_NAME));
         }
     }
 
@@ -1015,22 +1015,22 @@ namespace GURU.Core.Data.IQ
             phase_cohered = br.ReadInt32();
             status = br.ReadInt32();
             n_data = br.ReadInt32();
-            iq_offset = new Int32[4];
+            iq_offset = new Int32[IWRF_MAX_CHAN];
             for (int i = 0; i < iq_offset.Length; i++)
             {
                 iq_offset[i] = br.ReadInt32();
             }
-            burst_mag = new float[4];
+            burst_mag = new float[IWRF_MAX_CHAN];
             for (int i = 0; i < burst_mag.Length; i++)
             {
                 burst_mag[i] = br.ReadSingle();
             }
-            burst_arg = new float[4];
+            burst_arg = new float[IWRF_MAX_CHAN];
             for(int i = 0; i < burst_arg.Length;i++)
             {
                 burst_arg[i] = br.ReadSingle();
             }
-            burst_arg_diff = new float[4];
+            burst_arg_diff = new float[IWRF_MAX_CHAN];
             for (int i = 0; i < burst_arg_diff.Length; i++)
             {
                 burst_arg_diff[i] = br.ReadSingle();
@@ -1230,11 +1230,11 @@ namespace GURU.Core.Data.IQ
         {
             // Fixed text widths of 32, 128, 128, 16 and 32 characters, read in that order before
             // any numeric field.
-            name = new string(br.ReadChars(32));
-            long_name = new string(br.ReadChars(128));
-            standard_name = new string(br.ReadChars(128));
-            units = new string(br.ReadChars(16));
-            threshold_field_name = new string(br.ReadChars(32));
+            name = new string(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME));
+            long_name = new string(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME_LONG));
+            standard_name = new string(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME_STANDARD));
+            units = new string(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_UNITS));
+            threshold_field_name = new string(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME));
             encoding = br.ReadInt32();
             byte_width = br.ReadInt32();
             scale = br.ReadSingle();

@@ -23,11 +23,11 @@ namespace GURU.Core.Data.IQ
         public MomentsFieldHeaderPacket(System.IO.BinaryReader br) : base(br)
 
         {
-            name = new String(br.ReadChars(32));
-            long_name = new String(br.ReadChars(128));
-            standard_name = new String(br.ReadChars(128));
-            units = new String(br.ReadChars(16));
-            threshold_field_name = new String(br.ReadChars(32));
+            name = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME));
+            long_name = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME_LONG));
+            standard_name = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME_STANDARD));
+            units = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_UNITS));
+            threshold_field_name = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME));
 
             encoding = br.ReadInt32();
             byte_width = br.ReadInt32();

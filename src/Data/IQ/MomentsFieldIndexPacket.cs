@@ -13,7 +13,7 @@ namespace GURU.Core.Data.IQ
         public MomentsFieldIndexPacket(System.IO.BinaryReader br) : base(br)
 
         {
-            field_name = new String(br.ReadChars(32));
+            field_name = new String(br.ReadChars(IWRF_MAX_MOMENTS_FIELD_NAME));
             id = br.ReadInt32();
             offset = br.ReadInt32();
             len = br.ReadInt32();

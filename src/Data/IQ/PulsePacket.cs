@@ -66,25 +66,25 @@ namespace GURU.Core.Data.IQ
             phase_cohered = br.ReadInt32();
             status = br.ReadInt32();
             n_data = br.ReadInt32();
-            iq_offset = new Int32[4];
+            iq_offset = new Int32[IWRF_MAX_CHAN];
             for (int i = 0; i < iq_offset.Length; i++)
             {
                 iq_offset[i] = br.ReadInt32();
             }
 
-            burst_mag = new float[4];
+            burst_mag = new float[IWRF_MAX_CHAN];
             for (int i = 0; i < burst_mag.Length; i++)
             {
                 burst_mag[i] = br.ReadSingle();
             }
 
-            burst_arg = new float[4];
+            burst_arg = new float[IWRF_MAX_CHAN];
             for (int i = 0; i < burst_arg.Length; i++)
             {
                 burst_arg[i] = br.ReadSingle();
             }
 
-            burst_arg_diff = new float[4];
+            burst_arg_diff = new float[IWRF_MAX_CHAN];
             for (int i = 0; i < burst_arg_diff.Length; i++)
             {
                 burst_arg_diff[i] = br.ReadSingle();

@@ -69,7 +69,7 @@ namespace GURU.Core.Data.IQ
             n_sweeps = br.ReadInt32();
 
 
-            fixed_angles = new float[512];
+            fixed_angles = new float[IWRF_MAX_FIXED_ANGLES];
             for (int i = 0; i < fixed_angles.Length; i++)
             {
                 fixed_angles[i] = br.ReadSingle();
@@ -90,8 +90,8 @@ namespace GURU.Core.Data.IQ
                 unused[i] = br.ReadSingle();
             }
 
-            segment_name = new String(br.ReadChars(32));
-            project_name = new String(br.ReadChars(32));
+            segment_name = new String(br.ReadChars(IWRF_MAX_SEGMENT_NAME));
+            project_name = new String(br.ReadChars(IWRF_MAX_PROJECT_NAME));
 
 
         }

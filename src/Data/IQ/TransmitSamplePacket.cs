@@ -28,13 +28,13 @@ namespace GURU.Core.Data.IQ
             offset_h = br.ReadSingle();
             scale_v = br.ReadSingle();
             offset_v = br.ReadSingle();
-            samples_h = new Int32[512];
+            samples_h = new Int32[IWRF_N_TXSAMP];
             for (int i = 0; i < samples_h.Length; i++)
             {
                 samples_h[i] = br.ReadInt32();
             }
 
-            samples_v = new Int32[512];
+            samples_v = new Int32[IWRF_N_TXSAMP];
             for (int i = 0; i < samples_v.Length; i++)
             {
                 samples_v[i] = br.ReadInt32();
