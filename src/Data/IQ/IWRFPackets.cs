@@ -230,7 +230,7 @@ namespace GURU.Core.Data.IQ
             pol_mode = (PolarizationMode)br.ReadInt32();
             xmit_flag = new Int32[2];
             xmit_flag[0] = br.ReadInt32();
-            xmit_flag[1] = br.ReadInt32(); ;
+            xmit_flag[1] = br.ReadInt32();
             beams_are_indexed = br.ReadInt32();
             specify_dwell_width = br.ReadInt32();
             indexed_beam_width_deg = br.ReadSingle();
@@ -1064,7 +1064,7 @@ namespace GURU.Core.Data.IQ
             // rejected. When n_channels is 0, the gate counts are not bounded by this test, but no
             // gate array is built either.
             if (n_channels < 0 || n_gates < 0 || n_gates_burst < 0
-                || (long)n_channels * gatesPerChannel > this.Length / 4)
+                || n_channels * gatesPerChannel > this.Length / 4)
             {
                 throw new InvalidDataException("Pulse channel and gate counts do not fit the packet length");
             }

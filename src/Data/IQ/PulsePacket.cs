@@ -104,7 +104,7 @@ namespace GURU.Core.Data.IQ
             }
 
             if (n_channels < 0 || n_gates < 0 || n_gates_burst < 0 ||
-                (long)n_channels * ((long)n_gates + n_gates_burst) > Length ||
+                n_channels * ((long)n_gates + n_gates_burst) > Length ||
                 n_channels > Length)
             {
                 throw new System.IO.InvalidDataException("Pulse sample counts do not fit in the packet.");
