@@ -712,7 +712,7 @@ namespace GURU.Core.Data.IQ
 
           // Counters are updated here in the router thread and read by RPGStatus. The count is
           // taken before decoding, so malformed packets still count.
-          RPG.RPG_bytes_received += (long)(PacketBuffer.Length);
+          RPG.RPG_bytes_received += PacketBuffer.Length;
           RPG.RPG_packets_received++;
 
           try
@@ -724,7 +724,7 @@ namespace GURU.Core.Data.IQ
 
             // Nanoseconds / 100 gives ticks. For example, 1,700,000,000 s and 500,000,000 ns give
             // that epoch second plus 0.5 s.
-            DateTime PacketTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Seconds).AddTicks(((long)Nanoseconds)/100);
+            DateTime PacketTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Seconds).AddTicks(Nanoseconds/100);
             LastDQTime = PacketTime.Ticks;
             RPG.RPG_last_packet_time = PacketTime;
 
