@@ -686,9 +686,6 @@ namespace GURU.Core.Data.IQ
 
       while (PacketQueue == null) Thread.Sleep(1);
 
-      long LastDQTime;
-      LastDQTime = DateTime.UtcNow.Ticks;
-
       while (!RPG_router_stop)
       {
         bool HaveQueueItem;
@@ -725,7 +722,6 @@ namespace GURU.Core.Data.IQ
             // Nanoseconds / 100 gives ticks. For example, 1,700,000,000 s and 500,000,000 ns give
             // that epoch second plus 0.5 s.
             DateTime PacketTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Seconds).AddTicks(Nanoseconds/100);
-            LastDQTime = PacketTime.Ticks;
             RPG.RPG_last_packet_time = PacketTime;
 
             // route packet
