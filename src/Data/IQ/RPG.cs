@@ -846,28 +846,28 @@ namespace GURU.Core.Data.IQ
               case PacketType.BurstHeader:
                 RPG.RPG_last_burst_seqn = BitConverter.ToInt64(PacketBuffer, 56);
 
-                int NGates0 = BitConverter.ToInt32(PacketBuffer, 64);
-                IWRF.IQEncoding IQFormat0 = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 72);
-                float BurstScale0 = BitConverter.ToSingle(PacketBuffer, 76);
-                float BurstOffset0 = BitConverter.ToSingle(PacketBuffer, 80);
+                int NBurstSamples = BitConverter.ToInt32(PacketBuffer, 64);
+                IWRF.IQEncoding BurstEncoding = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 72);
+                float BurstScale = BitConverter.ToSingle(PacketBuffer, 76);
+                float BurstOffset = BitConverter.ToSingle(PacketBuffer, 80);
 
                 // Burst samples start at byte 128 with 4 bytes per gate. The packet must hold them
                 // all before copying.
-                if (NGates0 < 0 || 32L * 4 + 4L * NGates0 > PacketBuffer.Length) throw new InvalidDataException();
+                if (NBurstSamples < 0 || 32L * 4 + 4L * NBurstSamples > PacketBuffer.Length) throw new InvalidDataException();
 
-                float[] IQData = new float[NGates0 * 2];
+                float[] IQData = new float[NBurstSamples * 2];
 
                 // Only scaled int16 is decoded. Any other encoding leaves the samples at zero but
                 // still sends them on.
-                switch (IQFormat0)
+                switch (BurstEncoding)
                 {
                   case (IWRF.IQEncoding.IWRF_IQ_ENCODING_SCALED_SI16):
-                    short[] Samples0 = new short[NGates0 * 2];
-                    Buffer.BlockCopy(PacketBuffer, 32 * 4, Samples0, 0, 4 * NGates0);
-                    for (int i = 0; i < NGates0; i++)
+                    short[] BurstSamples = new short[NBurstSamples * 2];
+                    Buffer.BlockCopy(PacketBuffer, 32 * 4, BurstSamples, 0, 4 * NBurstSamples);
+                    for (int i = 0; i < NBurstSamples; i++)
                     {
-                      IQData[i * 2] = Samples0[i * 2] * BurstScale0 + BurstOffset0;
-                      IQData[i * 2 + 1] = Samples0[i * 2 + 1] * BurstScale0 + BurstOffset0;
+                      IQData[i * 2] = BurstSamples[i * 2] * BurstScale + BurstOffset;
+                      IQData[i * 2 + 1] = BurstSamples[i * 2 + 1] * BurstScale + BurstOffset;
                     }
                     break;
                 }
