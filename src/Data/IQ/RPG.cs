@@ -778,7 +778,7 @@ namespace GURU.Core.Data.IQ
 
                 int NGates = BitConverter.ToInt32(PacketBuffer, 108);
                 int NChannels = BitConverter.ToInt32(PacketBuffer, 56 * 2);
-                int IQEncoding = BitConverter.ToInt32(PacketBuffer, 29 * 4);
+                IWRF.IQEncoding PulseEncoding = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 29 * 4);
                 int[] GateStarts = new int[4];
                 Buffer.BlockCopy(PacketBuffer, 35 * 4, GateStarts, 0, 16);
                 float[] SaturationCounts = new float[4];
@@ -798,9 +798,9 @@ namespace GURU.Core.Data.IQ
                 for (int j = 0; j < NChannels; j++)
                 {
                   short[] Samples;
-                  switch (IQEncoding)
+                  switch (PulseEncoding)
                   {
-                    case 2:
+                    case IWRF.IQEncoding.IWRF_IQ_ENCODING_SCALED_SI16:
                       if (GateStarts[j] < 0 || 256L + GateStarts[j] * 2L + NGates * 2L * sizeof(short) > PacketBuffer.Length) throw new InvalidDataException();
                       Samples = new short[NGates * 2];
                       Buffer.BlockCopy(PacketBuffer, 256 + GateStarts[j] * 2, Samples, 0, NGates * 2 * sizeof(short));
