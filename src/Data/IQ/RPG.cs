@@ -817,22 +817,22 @@ namespace GURU.Core.Data.IQ
                 // Solar calibration
                 if (RPG_solar_observation && (SaturationCounts[0] < 0.1 && SaturationCounts[1] < 0.1)) // This applies a crude RFI filter since it is gated on saturation counts.
                 {
-                  double SQSum = 0;
+                  double MagnitudeSum = 0;
                   for (int i = 0; i < NChannels; i++)
                   {
                     for (int j = 0; j < NGates; j++)
                     {
-                      float WaveSumI = IQData_V[i][j * 2];
-                      float WaveSumQ = IQData_V[i][j * 2 + 1];
+                      float I = IQData_V[i][j * 2];
+                      float Q = IQData_V[i][j * 2 + 1];
                       // The magnitude of each I/Q pair is summed over every channel and gate.
-                      SQSum += Math.Sqrt(WaveSumI * WaveSumI + WaveSumQ * WaveSumQ);
+                      MagnitudeSum += Math.Sqrt(I * I + Q * Q);
                     }
                   }
                   // Average magnitude. With no channels or no gates, this divides by zero.
-                  SQSum /= NChannels * NGates;
+                  MagnitudeSum /= NChannels * NGates;
 
                   // Mean magnitude in dB. A mean of 100 gives 20.
-                  float SolarPeak = (float) (10 * Math.Log10(SQSum)); // GURU's calculation
+                  float SolarPeak = (float) (10 * Math.Log10(MagnitudeSum)); // GURU's calculation
 
                   Interface.RPG_SolarObservation(PacketTime, (byte)Channel, Azimuth, SolarPeak);
 
