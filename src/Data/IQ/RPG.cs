@@ -785,9 +785,9 @@ namespace GURU.Core.Data.IQ
                 Buffer.BlockCopy(PacketBuffer, 39 * 4, SaturationCounts, 0, 16);
                 float Scale = BitConverter.ToSingle(PacketBuffer, 51 * 4);
                 float Offset = BitConverter.ToSingle(PacketBuffer, 52 * 4);
-                int CalibrationIndex = BitConverter.ToInt32(PacketBuffer, 53 * 4);
-                float DummyRange = BitConverter.ToSingle(PacketBuffer, 54 * 4);
-                float FinalHardwareData = BitConverter.ToSingle(PacketBuffer, 55 * 4);
+                int NGatesBurst = BitConverter.ToInt32(PacketBuffer, 53 * 4);
+                float StartRange = BitConverter.ToSingle(PacketBuffer, 54 * 4);
+                float GateSpacing = BitConverter.ToSingle(PacketBuffer, 55 * 4);
 
                 // Negative counts, or more channels than the four gate offsets, are rejected. The
                 // outer catch then drops the packet.
