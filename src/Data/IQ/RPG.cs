@@ -313,10 +313,10 @@ namespace GURU.Core.Data.IQ
     public static float RPG_last_freq_ghz_1 = float.NegativeInfinity;
     public static string RPG_last_status_time = "";
 
-    public static double RPG_last_latitude = -9999;
-    public static double RPG_last_longitude = -9999;
-    public static float RPG_last_alt_msl = -9999;
-    public static float RPG_last_alt_agl = -9999;
+    public static double RPG_last_latitude = IWRFPacket.IWRF_MISSING_DOUBLE;
+    public static double RPG_last_longitude = IWRFPacket.IWRF_MISSING_DOUBLE;
+    public static float RPG_last_alt_msl = IWRFPacket.IWRF_MISSING_FLOAT;
+    public static float RPG_last_alt_agl = IWRFPacket.IWRF_MISSING_FLOAT;
 
     public static DateTime RPG_last_packet_time = DateTime.MinValue;
 
