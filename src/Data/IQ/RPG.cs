@@ -313,10 +313,10 @@ namespace GURU.Core.Data.IQ
     public static float RPG_last_freq_ghz_1 = float.NegativeInfinity;
     public static string RPG_last_status_time = "";
 
-    public static double RPG_last_latitude = -9999;
-    public static double RPG_last_longitude = -9999;
-    public static float RPG_last_alt_msl = -9999;
-    public static float RPG_last_alt_agl = -9999;
+    public static double RPG_last_latitude = IWRFPacket.IWRF_MISSING_DOUBLE;
+    public static double RPG_last_longitude = IWRFPacket.IWRF_MISSING_DOUBLE;
+    public static float RPG_last_alt_msl = IWRFPacket.IWRF_MISSING_FLOAT;
+    public static float RPG_last_alt_agl = IWRFPacket.IWRF_MISSING_FLOAT;
 
     public static DateTime RPG_last_packet_time = DateTime.MinValue;
 
@@ -686,9 +686,6 @@ namespace GURU.Core.Data.IQ
 
       while (PacketQueue == null) Thread.Sleep(1);
 
-      long LastDQTime;
-      LastDQTime = DateTime.UtcNow.Ticks;
-
       while (!RPG_router_stop)
       {
         bool HaveQueueItem;
@@ -712,7 +709,7 @@ namespace GURU.Core.Data.IQ
 
           // Counters are updated here in the router thread and read by RPGStatus. The count is
           // taken before decoding, so malformed packets still count.
-          RPG.RPG_bytes_received += (long)(PacketBuffer.Length);
+          RPG.RPG_bytes_received += PacketBuffer.Length;
           RPG.RPG_packets_received++;
 
           try
@@ -724,8 +721,7 @@ namespace GURU.Core.Data.IQ
 
             // Nanoseconds / 100 gives ticks. For example, 1,700,000,000 s and 500,000,000 ns give
             // that epoch second plus 0.5 s.
-            DateTime PacketTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Seconds).AddTicks(((long)Nanoseconds)/100);
-            LastDQTime = PacketTime.Ticks;
+            DateTime PacketTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Seconds).AddTicks(Nanoseconds/100);
             RPG.RPG_last_packet_time = PacketTime;
 
             // route packet
@@ -782,16 +778,16 @@ namespace GURU.Core.Data.IQ
 
                 int NGates = BitConverter.ToInt32(PacketBuffer, 108);
                 int NChannels = BitConverter.ToInt32(PacketBuffer, 56 * 2);
-                int IQEncoding = BitConverter.ToInt32(PacketBuffer, 29 * 4);
+                IWRF.IQEncoding PulseEncoding = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 29 * 4);
                 int[] GateStarts = new int[4];
                 Buffer.BlockCopy(PacketBuffer, 35 * 4, GateStarts, 0, 16);
                 float[] SaturationCounts = new float[4];
                 Buffer.BlockCopy(PacketBuffer, 39 * 4, SaturationCounts, 0, 16);
                 float Scale = BitConverter.ToSingle(PacketBuffer, 51 * 4);
                 float Offset = BitConverter.ToSingle(PacketBuffer, 52 * 4);
-                int CalibrationIndex = BitConverter.ToInt32(PacketBuffer, 53 * 4);
-                float DummyRange = BitConverter.ToSingle(PacketBuffer, 54 * 4);
-                float FinalHardwareData = BitConverter.ToSingle(PacketBuffer, 55 * 4);
+                int NGatesBurst = BitConverter.ToInt32(PacketBuffer, 53 * 4);
+                float StartRange = BitConverter.ToSingle(PacketBuffer, 54 * 4);
+                float GateSpacing = BitConverter.ToSingle(PacketBuffer, 55 * 4);
 
                 // Negative counts, or more channels than the four gate offsets, are rejected. The
                 // outer catch then drops the packet.
@@ -802,9 +798,9 @@ namespace GURU.Core.Data.IQ
                 for (int j = 0; j < NChannels; j++)
                 {
                   short[] Samples;
-                  switch (IQEncoding)
+                  switch (PulseEncoding)
                   {
-                    case 2:
+                    case IWRF.IQEncoding.IWRF_IQ_ENCODING_SCALED_SI16:
                       if (GateStarts[j] < 0 || 256L + GateStarts[j] * 2L + NGates * 2L * sizeof(short) > PacketBuffer.Length) throw new InvalidDataException();
                       Samples = new short[NGates * 2];
                       Buffer.BlockCopy(PacketBuffer, 256 + GateStarts[j] * 2, Samples, 0, NGates * 2 * sizeof(short));
@@ -821,22 +817,22 @@ namespace GURU.Core.Data.IQ
                 // Solar calibration
                 if (RPG_solar_observation && (SaturationCounts[0] < 0.1 && SaturationCounts[1] < 0.1)) // This applies a crude RFI filter since it is gated on saturation counts.
                 {
-                  double SQSum = 0;
+                  double MagnitudeSum = 0;
                   for (int i = 0; i < NChannels; i++)
                   {
                     for (int j = 0; j < NGates; j++)
                     {
-                      float WaveSumI = IQData_V[i][j * 2];
-                      float WaveSumQ = IQData_V[i][j * 2 + 1];
+                      float I = IQData_V[i][j * 2];
+                      float Q = IQData_V[i][j * 2 + 1];
                       // The magnitude of each I/Q pair is summed over every channel and gate.
-                      SQSum += Math.Sqrt(WaveSumI * WaveSumI + WaveSumQ * WaveSumQ);
+                      MagnitudeSum += Math.Sqrt(I * I + Q * Q);
                     }
                   }
                   // Average magnitude. With no channels or no gates, this divides by zero.
-                  SQSum /= NChannels * NGates;
+                  MagnitudeSum /= NChannels * NGates;
 
                   // Mean magnitude in dB. A mean of 100 gives 20.
-                  float SolarPeak = (float) (10 * Math.Log10(SQSum)); // GURU's calculation
+                  float SolarPeak = (float) (10 * Math.Log10(MagnitudeSum)); // GURU's calculation
 
                   Interface.RPG_SolarObservation(PacketTime, (byte)Channel, Azimuth, SolarPeak);
 
@@ -850,28 +846,28 @@ namespace GURU.Core.Data.IQ
               case PacketType.BurstHeader:
                 RPG.RPG_last_burst_seqn = BitConverter.ToInt64(PacketBuffer, 56);
 
-                int NGates0 = BitConverter.ToInt32(PacketBuffer, 64);
-                IWRF.IQEncoding IQFormat0 = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 72);
-                float BurstScale0 = BitConverter.ToSingle(PacketBuffer, 76);
-                float BurstOffset0 = BitConverter.ToSingle(PacketBuffer, 80);
+                int NBurstSamples = BitConverter.ToInt32(PacketBuffer, 64);
+                IWRF.IQEncoding BurstEncoding = (IWRF.IQEncoding)BitConverter.ToInt32(PacketBuffer, 72);
+                float BurstScale = BitConverter.ToSingle(PacketBuffer, 76);
+                float BurstOffset = BitConverter.ToSingle(PacketBuffer, 80);
 
                 // Burst samples start at byte 128 with 4 bytes per gate. The packet must hold them
                 // all before copying.
-                if (NGates0 < 0 || 32L * 4 + 4L * NGates0 > PacketBuffer.Length) throw new InvalidDataException();
+                if (NBurstSamples < 0 || 32L * 4 + 4L * NBurstSamples > PacketBuffer.Length) throw new InvalidDataException();
 
-                float[] IQData = new float[NGates0 * 2];
+                float[] IQData = new float[NBurstSamples * 2];
 
                 // Only scaled int16 is decoded. Any other encoding leaves the samples at zero but
                 // still sends them on.
-                switch (IQFormat0)
+                switch (BurstEncoding)
                 {
                   case (IWRF.IQEncoding.IWRF_IQ_ENCODING_SCALED_SI16):
-                    short[] Samples0 = new short[NGates0 * 2];
-                    Buffer.BlockCopy(PacketBuffer, 32 * 4, Samples0, 0, 4 * NGates0);
-                    for (int i = 0; i < NGates0; i++)
+                    short[] BurstSamples = new short[NBurstSamples * 2];
+                    Buffer.BlockCopy(PacketBuffer, 32 * 4, BurstSamples, 0, 4 * NBurstSamples);
+                    for (int i = 0; i < NBurstSamples; i++)
                     {
-                      IQData[i * 2] = Samples0[i * 2] * BurstScale0 + BurstOffset0;
-                      IQData[i * 2 + 1] = Samples0[i * 2 + 1] * BurstScale0 + BurstOffset0;
+                      IQData[i * 2] = BurstSamples[i * 2] * BurstScale + BurstOffset;
+                      IQData[i * 2 + 1] = BurstSamples[i * 2 + 1] * BurstScale + BurstOffset;
                     }
                     break;
                 }
